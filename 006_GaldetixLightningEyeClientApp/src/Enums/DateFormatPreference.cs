@@ -1,0 +1,18 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Galdetix.LightningEye.ClientApp.Enums;
+
+/// <summary>
+/// The member names give the order of day, month and year.
+/// </summary>
+public enum DateFormatPreference
+{
+    [Display(Name = "date_format_preference_ddmmyyyy")]
+    DDMMYYYY,
+
+    [Display(Name = "date_format_preference_mmddyyyy")]
+    MMDDYYYY,
+
+    [Display(Name = "date_format_preference_yyyymmdd")]
+    YYYYMMDD
+}

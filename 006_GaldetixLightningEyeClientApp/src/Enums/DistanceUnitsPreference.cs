@@ -1,0 +1,18 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Galdetix.LightningEye.ClientApp.Enums;
+
+/// <summary>
+/// Display names are localisation keys for the units picker.
+/// </summary>
+public enum DistanceUnitsPreference
+{
+    [Display(Name = "distance_units_preference_kilometres")]
+    Kilometres,
+
+    [Display(Name = "distance_units_preference_miles")]
+    Miles,
+
+    [Display(Name = "distance_units_preference_nautical_miles")]
+    NauticalMiles
+}
