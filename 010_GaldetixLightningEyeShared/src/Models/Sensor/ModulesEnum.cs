@@ -7,6 +7,23 @@ namespace Galdetix.LightningEye.Shared.Models.Sensor;
 public enum ModulesEnum
 {
     Unknown = -1,
+    #region Licensed modules (MODULEACTLIST)
+
+    /// <summary>
+    /// An empty module slot.
+    /// </summary>
+    Invalid = 0,
+    Relay = 16,
+    ExtendedRange = 17,
+    ExtendedHeater = 18,
+    LightningEye = 19,
+    FlashSignalGenerator = 20,
+    TransmitSensor = 21,
+    SignalConditioning = 22,
+    StateConditioning = 23,
+
+    #endregion
+
     #region Optimal Range (TL16)
 
     HighLevelStatus16 = 1,
