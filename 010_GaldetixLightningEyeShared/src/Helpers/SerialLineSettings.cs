@@ -4,14 +4,15 @@ using System.IO.Ports;
 
 namespace Galdetix.LightningEye.Shared.Helpers;
 
-public sealed record SerialLineSettings(int BaudRate, Parity Parity, int DataBits, StopBits StopBits, Handshake Handshake)
+public sealed record SerialLineSettings(int BaudRate, Parity Parity, int DataBits, StopBits StopBits, Handshake Handshake, bool DtrRtsEnable)
 {
    public static SerialLineSettings FromConfig(SerialBridgeConfig config, ILogger logger) => new(
          BaudRate: config.BaudRate ?? 57600,
          Parity: ParseEnumSetting(config.Parity, Parity.None, nameof(SerialLineSettings.Parity), logger),
          DataBits: ValidateDataBits(config.DataBits, logger),
          StopBits: ParseEnumSetting(config.StopBits, StopBits.One, nameof(SerialLineSettings.StopBits), logger, stopBits => stopBits is not StopBits.None),
-         Handshake: ParseEnumSetting(config.Handshake, Handshake.None, nameof(SerialLineSettings.Handshake), logger)
+         Handshake: ParseEnumSetting(config.Handshake, Handshake.None, nameof(SerialLineSettings.Handshake), logger),
+         DtrRtsEnable: config.DtrRtsEnable ?? true
       );
 
    /// <summary>

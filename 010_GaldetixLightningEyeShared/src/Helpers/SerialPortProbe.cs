@@ -46,8 +46,8 @@ public static class SerialPortProbe
             Handshake = lineSettings.Handshake,
             ReadTimeout = 150,
             WriteTimeout = 150,
-            DtrEnable = true,
-            RtsEnable = true,
+            DtrEnable = lineSettings.DtrRtsEnable,
+            RtsEnable = lineSettings.DtrRtsEnable,
             NewLine = "\r\n"
          };
          sp.Open();

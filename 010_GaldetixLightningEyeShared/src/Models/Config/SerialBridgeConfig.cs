@@ -28,6 +28,8 @@ public class SerialBridgeConfig
     public int? ResponseTimeoutMs { get; set; }
 
     public bool? WakeSilentSensor { get; set; }
+    // Null or true raises DTR and RTS on open; false for a pseudo-terminal, which cannot set them.
+    public bool? DtrRtsEnable { get; set; }
 
     public MqttAuthConfig MqttAuth { get; set; } = new();
 }
