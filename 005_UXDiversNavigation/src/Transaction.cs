@@ -1,4 +1,3 @@
-using UXDivers.Artemis.Core;
 
 namespace UXDivers.Navigation;
 

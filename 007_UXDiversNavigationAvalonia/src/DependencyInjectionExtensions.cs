@@ -15,7 +15,7 @@ using UXDivers.Navigation;
 
 namespace UXDivers.Navigation.Avalonia;
 
-public static class DependencyInjectionExtensions
+public static partial class DependencyInjectionExtensions
 {
     public static IServiceCollection AddNavigation(
         this IServiceCollection services,
@@ -95,7 +95,7 @@ public static class DependencyInjectionExtensions
 
         builder.RegisterTargetPresenter<global::Avalonia.Visual, ShellTargetPresenter>(
             context => context.Outlet.Handler is ShellOutletHandler && 
-                       context.JournalEntry.Type == INavigationJournalEntry.EntryType.Content);
+                       context.JournalEntry.Type == INavigationJournalEntry.EntryType.Default);
 
         // No predicate, so this one accepts any entry the two presenters above did not claim.
         builder.RegisterTargetPresenter<global::Avalonia.Visual, DefaultTargetPresenter>();

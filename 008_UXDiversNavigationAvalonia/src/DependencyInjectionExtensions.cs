@@ -4,7 +4,7 @@ using UXDivers.Navigation.Avalonia.Windows;
 
 namespace UXDivers.Navigation.Avalonia
 {
-    public static class DependencyInjectionExtensions
+    public static partial class DependencyInjectionExtensions
     {
         public static IServiceCollection ConfigureScopes(
             this IServiceCollection services,

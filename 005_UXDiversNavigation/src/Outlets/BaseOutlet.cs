@@ -30,6 +30,12 @@ public abstract class BaseOutlet : DisposableObject, IOutlet
     
     private Transaction? _currentTransaction;
 
+    /// <summary>
+    /// The active entry that the current navigation removed from the journal, as an absolute path
+    /// does; it no longer shows as ActiveTarget but its view still has to be deactivated.
+    /// </summary>
+    private EntryMetadata? _removedActiveMetadata;
+
     private readonly Subject<NavigationMessage> _navigationMessageSubject = new();
 
     /// <summary>
@@ -326,6 +332,13 @@ public abstract class BaseOutlet : DisposableObject, IOutlet
             return NavigationResult.Success();
         }
         
+        if (_removedActiveMetadata is { } removedActiveMetadata)
+        {
+            _removedActiveMetadata = null;
+            removedActiveMetadata.IsActive = false;
+            await OnDeactivateAsync(removedActiveMetadata, cancellationToken);
+        }
+
         // First check if any other target is currently active, if needed deactivate it
         var activeTarget = ActiveTarget;
         if (activeTarget is not null)
@@ -478,22 +491,22 @@ public abstract class BaseOutlet : DisposableObject, IOutlet
     
     private void NotifyNavigationOccurred(NavigationJournalNavigationResult args)
     {
-        PublishNavigationMessage(NavigationMessage.NavigationMessageType.NavigationOccurred, args);
+        PublishNavigationMessage(Outlets.NavigationMessage.NavigationMessageType.NavigationOccurred, args);
     }
     
     private void NotifyNavigationAborted(NavigationJournalNavigationResult args)
     {
-        PublishNavigationMessage(NavigationMessage.NavigationMessageType.NavigationAborted, args);
+        PublishNavigationMessage(Outlets.NavigationMessage.NavigationMessageType.NavigationAborted, args);
     }
 
     private void NotifyNavigating(NavigationJournalNavigationResult args)
     {
-        PublishNavigationMessage(NavigationMessage.NavigationMessageType.Navigating, args);
+        PublishNavigationMessage(Outlets.NavigationMessage.NavigationMessageType.Navigating, args);
     }
     
     private void NotifyNavigationFailed(NavigationJournalNavigationResult args)
     {
-        PublishNavigationMessage(NavigationMessage.NavigationMessageType.NavigationFailed, args);
+        PublishNavigationMessage(Outlets.NavigationMessage.NavigationMessageType.NavigationFailed, args);
     }
 
     private void PublishNavigationMessage(NavigationMessage.NavigationMessageType type, NavigationJournalNavigationResult args)
@@ -573,6 +586,7 @@ public abstract class BaseOutlet : DisposableObject, IOutlet
             // Cleared in finally so later collection changes outside a navigation dispose removed
             // entries immediately.
             _currentTransaction = null;
+            _removedActiveMetadata = null;
         }
     }
     
@@ -615,6 +629,7 @@ public abstract class BaseOutlet : DisposableObject, IOutlet
                 if (_currentTransaction is not null)
                 {
                     _currentTransaction.AddDisposableOnCommit(entryMetadata);
+                    if (entryMetadata.IsActive) _removedActiveMetadata = entryMetadata;
                 }
                 else
                 {

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using UXDivers.Navigation.Journal;
 using UXDivers.Navigation.Outlets;
-using UXDivers.Navigation.Presenters;
 
 namespace UXDivers.Navigation.Outlets;
 

@@ -59,7 +59,7 @@ public class UpdateNavigationBarBehavior : BaseOutletHandlerBehavior<Visual>
 
     private void OnOutletNavigationMessage(NavigationMessage e)
     {
-        if (e.Type != NavigationMessage.NavigationMessageType.Activated)
+        if (e.Type != NavigationMessage.NavigationMessageType.NavigationOccurred)
         {
             return;
         }

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using UXDivers.Navigation.Avalonia.Scopes;
 using UXDivers.Navigation.Behaviors;
@@ -44,6 +45,6 @@ public class UpdateScopeTargetPresenterBehavior : BehaviorBase<ITargetPresenter>
         // The initial owner is already setting the scope,
         // once the control is attached to visual tree for
         // the first time, try to update it's scope again.
-        ScopeRegistry.TryPrepareControlWithScope(content, out _);
+        Scopes.ScopeRegistry.TryPrepareControlWithScope(content, out _);
     }
 }

@@ -259,8 +259,8 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
     _transitionController?.Dispose();
     _transitionController = new ShellTransitionController(
         _contentGrid,
-        canGoForward: CanGoForward,
-        canGoBack: CanGoBack) {
+        canMoveNext: CanGoForward,
+        canMovePrev: CanGoBack) {
         IsEnabled = EnableInteractiveTransitions
     };
     
@@ -322,10 +322,10 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
         OnNavigating(message);
         break;
       case NavigationMessage.NavigationMessageType.NavigationFailed:
-      case NavigationMessage.NavigationMessageType.NavigationCanceled:
+      case NavigationMessage.NavigationMessageType.NavigationAborted:
         OnNavigationAborted(message);
         break;
-      case NavigationMessage.NavigationMessageType.Navigated:
+      case NavigationMessage.NavigationMessageType.NavigationOccurred:
         OnNavigationOccurred(message);
         break;
     }
@@ -363,8 +363,8 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
     // Only a change from one Template entry to another is animated. Any other case returns here
     // without syncing visibility.
     if (_outlet is null || _transitionController is null ||
-        e.ActivatedEntry?.Type != NavigationJournalEntryType.Template ||
-        e.PreviousActivatedEntry?.Type != NavigationJournalEntryType.Template) {
+        e.ActivatedEntry?.Type != INavigationJournalEntry.EntryType.Default ||
+        e.PreviousActivatedEntry?.Type != INavigationJournalEntry.EntryType.Default) {
       return;
     }
 

@@ -164,8 +164,8 @@ public class ShellTargetPresenter : DefaultTargetPresenter
                 OnNavigating(message);
                 break;
 
-            case NavigationMessage.NavigationMessageType.NavigationBlocked:
-            case NavigationMessage.NavigationMessageType.NavigationErrored:
+            case NavigationMessage.NavigationMessageType.NavigationAborted:
+            case NavigationMessage.NavigationMessageType.NavigationFailed:
                 OnNavigationAborted(message);
                 break;
 
@@ -194,8 +194,8 @@ public class ShellTargetPresenter : DefaultTargetPresenter
 
         // Only view entries animate here; if neither side of the navigation is a view, visibility
         // is left to the active-target sync.
-        if (Outlet is null || (e.ActivatedEntry?.Type != INavigationJournalEntry.EntryType.View &&
-            e.PreviousActivatedEntry?.Type != INavigationJournalEntry.EntryType.View))
+        if (Outlet is null || (e.ActivatedEntry?.Type != INavigationJournalEntry.EntryType.Modal &&
+            e.PreviousActivatedEntry?.Type != INavigationJournalEntry.EntryType.Modal))
             return;
 
         // Navigations inside nested presenters reach this outlet too; only those whose from or to
@@ -203,9 +203,9 @@ public class ShellTargetPresenter : DefaultTargetPresenter
         if (!MatchesParent(e.ActivatedViewHost) && !MatchesParent(e.PreviousActivatedViewHost))
             return;
         
-        var fromView = e.PreviousActivatedViewHost is not null && e.PreviousActivatedEntry?.Type == INavigationJournalEntry.EntryType.View
+        var fromView = e.PreviousActivatedViewHost is not null && e.PreviousActivatedEntry?.Type == INavigationJournalEntry.EntryType.Modal
             ? GetControlFromTarget(e.PreviousActivatedViewHost) : null;
-        var toView = e.ActivatedViewHost is not null && e.ActivatedEntry?.Type == INavigationJournalEntry.EntryType.View
+        var toView = e.ActivatedViewHost is not null && e.ActivatedEntry?.Type == INavigationJournalEntry.EntryType.Modal
             ? GetControlFromTarget(e.ActivatedViewHost) : null;
 
         // New, Pop and Return all count as forward; every other navigation type plays the

@@ -17,7 +17,7 @@ public class TargetPresenter
     public static readonly AttachedProperty<IBrush> ContentBackgroundProperty = AvaloniaProperty
         .RegisterAttached<TargetPresenter, AvaloniaObject, IBrush>(
             "ContentBackground",
-            defaultBindingMode: Avalonia.Data.BindingMode.OneWay
+            defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay
         );
 
     public static void SetContentBackground(AvaloniaObject obj, IBrush value)
@@ -37,7 +37,7 @@ public class TargetPresenter
         AvaloniaProperty.RegisterAttached<TargetPresenter, AvaloniaObject, SafeAreaEdgeInsets>(
             "ContentEdgeInsets",
             new SafeAreaEdgeInsets(15),
-            defaultBindingMode: Avalonia.Data.BindingMode.OneWay
+            defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay
         );
 
     public static void SetContentEdgeInsets(AvaloniaObject obj, SafeAreaEdgeInsets value)

@@ -20,7 +20,7 @@ public abstract class TargetPresenterBase : ContentControl, ITargetPresenter
         AvaloniaProperty.Register<TargetPresenterBase, SafeAreaEdgeInsets>(
             nameof(ContentEdgeInsets),
             new SafeAreaEdgeInsets(15),
-            defaultBindingMode: Avalonia.Data.BindingMode.OneWay
+            defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay
         );
 
     #region Fields

@@ -7,7 +7,7 @@ namespace UXDivers.Navigation.Avalonia.Helpers
 	/// thread never waits for a later dispatcher cycle and exceptions propagate straight to the
 	/// awaiting caller.
 	/// </summary>
-	internal class AvaloniaDispatcher : IDispatcher
+	internal class AvaloniaDispatcher : UXDivers.Navigation.Threading.IDispatcher
 	{
 		/// <summary>
 		/// Invokes an action on the UI thread. If the current thread is the UI thread, the action will be executed directly.

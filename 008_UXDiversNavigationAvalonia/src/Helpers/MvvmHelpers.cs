@@ -9,7 +9,7 @@ namespace UXDivers.Navigation.Avalonia.Helpers
 	/// </summary>
 	internal static class MvvmHelpers
 	{
-		public static async Task ApplyToTargetAndDataContextAsync<T>(object target, Func<T, Task> action)
+		public static async Task ApplyToTargetAndDataContextAsync<T>(this object? target, Func<T, Task> action)
 		{
 			// check if the target object is T and apply the action
 			if (target is T t)
@@ -28,7 +28,7 @@ namespace UXDivers.Navigation.Avalonia.Helpers
 			}
 		}
 
-		public static void ApplyToTargetAndDataContext<T>(object target, Action<T> action)
+		public static void ApplyToTargetAndDataContext<T>(this object? target, Action<T> action)
 		{
 			// check if the target object is T and apply the action
 			if (target is T t)

@@ -1,0 +1,158 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using UXDivers.Navigation.Avalonia;
+using UXDivers.Navigation.Avalonia.Controls;
+using UXDivers.Navigation.Avalonia.Helpers;
+using UXDivers.Navigation.Outlets;
+
+namespace UXDivers.Navigation.Tests;
+
+public class PageView : UserControl;
+
+public class OtherView : UserControl;
+
+public class UnregisteredViewModel;
+
+public class PageViewModel : IActivatable, IInitializable
+{
+    public List<string> Calls { get; } = [];
+    public INavigationParameters? InitializedWith { get; private set; }
+    public NavigationRequest? ActivatedWith { get; private set; }
+
+    public void OnInitialized(INavigationParameters parameters) => InitializedWith = parameters;
+
+    public void OnActivate(NavigationRequest navigationRequest)
+    {
+        Calls.Add("activate");
+        ActivatedWith = navigationRequest;
+    }
+
+    public void OnDeactivate() => Calls.Add("deactivate");
+}
+
+/// <summary>
+/// Implements only the async activation, so deactivation takes the interface's default.
+/// </summary>
+public class OtherViewModel : IActivatableAsync
+{
+    public NavigationRequest? ActivatedWith { get; private set; }
+
+    public Task OnActivateAsync(NavigationRequest navigationRequest, CancellationToken cancellationToken)
+    {
+        ActivatedWith = navigationRequest;
+        return Task.CompletedTask;
+    }
+}
+
+public class NavigationTests
+{
+    private const string Region = "ShellRegion";
+
+    /// <summary>
+    /// Joins the libraries as the apps do: AddNavigation, the service locator, and a Shell named as
+    /// an outlet in a shown window.
+    /// </summary>
+    private static (INavigationService Navigation, IOutlet Outlet) ShowShell(Action<OutletIdentifier, IServiceProvider>? onReady = null)
+    {
+        var services = new ServiceCollection();
+        services.AddNavigation(builder =>
+        {
+            builder.WithDefaultOutlet(Region);
+            builder.RegisterOutletReadyAction(Region, (id, sp) => onReady?.Invoke(id, sp));
+            builder.WithNavigationRegistry(registry =>
+            {
+                registry.RegisterView<PageView>().WithViewModel<PageViewModel>();
+                registry.RegisterView<OtherView>().WithViewModel<OtherViewModel>();
+            });
+        });
+        var provider = services.BuildServiceProvider();
+        ServiceLocator.Initialize(provider);
+
+        var shell = new Shell();
+        NavigationService.SetOutletName(shell, Region);
+        new Window { Content = shell }.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var outlet = provider.GetRequiredService<IOutletManager>().GetOutlet(OutletIdentifier.Create(Region));
+        return (provider.GetRequiredService<INavigationService>(), outlet);
+    }
+
+    private static object? ActiveContent(IOutlet outlet) => outlet.ActiveTarget?.GetTargetPresenter().Content;
+
+    [AvaloniaFact]
+    public async Task OutletReadyAction_RunsWhenShellOutletAppears_AndCanNavigateIt()
+    {
+        Task<INavigationResult>? initialNavigation = null;
+        OutletIdentifier? readyOutlet = null;
+
+        var (_, outlet) = ShowShell((id, sp) =>
+        {
+            readyOutlet = id;
+            initialNavigation = sp.GetRequiredService<INavigationService>().NavigateAbsoluteAsync<PageViewModel>(Region);
+        });
+
+        Assert.Equal(Region, readyOutlet?.Name);
+        Assert.True((await initialNavigation!).Succeeded);
+        var view = Assert.IsType<PageView>(ActiveContent(outlet));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(view.IsVisible);
+        Assert.IsType<Window>(TopLevel.GetTopLevel(view));
+    }
+
+    [AvaloniaFact]
+    public async Task NavigateAbsolute_CreatesViewWithViewModel_ActivatesWithParameters_AndNextNavigationDeactivatesIt()
+    {
+        var (navigation, outlet) = ShowShell();
+
+        var result = await navigation.NavigateAbsoluteAsync<PageViewModel>(Region, new Dictionary<string, object?> { ["Parameter"] = 42 });
+
+        Assert.True(result.Succeeded);
+        var view = Assert.IsType<PageView>(ActiveContent(outlet));
+        var viewModel = Assert.IsType<PageViewModel>(view.DataContext);
+        Assert.Equal(42, viewModel.InitializedWith!["Parameter"]);
+        Assert.Equal(42, viewModel.ActivatedWith!.Parameters["Parameter"]);
+        Assert.Equal(["activate"], viewModel.Calls);
+
+        Assert.True((await navigation.NavigateAbsoluteAsync<OtherViewModel>(Region)).Succeeded);
+
+        Assert.Equal(["activate", "deactivate"], viewModel.Calls);
+        var other = Assert.IsType<OtherView>(ActiveContent(outlet));
+        Assert.Equal(NavigationType.Reset, Assert.IsType<OtherViewModel>(other.DataContext).ActivatedWith!.Type);
+    }
+
+    [AvaloniaFact]
+    public async Task NavigateToUnregisteredViewModel_FailsWithReason_AndKeepsCurrentEntry()
+    {
+        var (navigation, outlet) = ShowShell();
+        await navigation.NavigateAbsoluteAsync<PageViewModel>(Region);
+        var current = outlet.Journal.CurrentEntry;
+
+        var result = await navigation.NavigateAsync<UnregisteredViewModel>(Region);
+
+        Assert.False(result.Succeeded);
+        Assert.Equal(NavigationResultFailureReason.ExceptionThrown, result.FailureReason);
+        Assert.Contains(typeof(UnregisteredViewModel).FullName!, result.Exception!.Message);
+        Assert.Same(current, outlet.Journal.CurrentEntry);
+    }
+
+    [AvaloniaFact]
+    public async Task NavigateBack_ReturnsToPreviousEntry_AndReactivatesIt()
+    {
+        var (navigation, outlet) = ShowShell();
+        await navigation.NavigateAbsoluteAsync<PageViewModel>(Region);
+        var first = outlet.Journal.CurrentEntry;
+        var viewModel = (PageViewModel)((PageView)ActiveContent(outlet)!).DataContext!;
+        await navigation.NavigateAsync<OtherViewModel>(Region);
+        Assert.True(outlet.CanGoBack);
+
+        var result = await navigation.NavigateBackAsync(Region);
+
+        Assert.True(result.Succeeded);
+        Assert.Same(first, outlet.Journal.CurrentEntry);
+        Assert.False(outlet.CanGoBack);
+        Assert.Equal(["activate", "deactivate", "activate"], viewModel.Calls);
+        Assert.Equal(NavigationType.Back, viewModel.ActivatedWith!.Type);
+    }
+}
