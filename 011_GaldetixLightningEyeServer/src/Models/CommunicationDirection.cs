@@ -1,5 +1,3 @@
-using Galdetix.LightningEye.Shared.Models.Sensor.Serial;
-
 namespace Galdetix.LightningEye.Server.Models;
 
 #region Enums

@@ -1,4 +1,3 @@
-using Galdetix.LightningEye.Server.Configurations;
 using Galdetix.LightningEye.Shared.Helpers;
 using Galdetix.LightningEye.Shared.Models.Sensor;
 

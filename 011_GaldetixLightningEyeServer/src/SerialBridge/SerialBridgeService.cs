@@ -495,7 +495,7 @@ public class SerialBridgeService : IHostedService
         var topic = MqttTopicHelper.SensorAllCommandSubscriptionTopic(_sensorId);
         // The subscription is made on every connect, because a reconnect may not keep earlier
         // subscriptions.
-        await _mqttClientService!.SubscribeAsync(topic ?? "", MqttMessageReceived);
+        await _mqttClientService!.SubscribeAsync(topic ?? "", MqttMessageReceived, CancellationToken.None);
 
         // Publicar Discovery
         var discovery = new SensorDiscovery

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using Galdetix.LightningEye.Server.Interfaces;
 using Galdetix.LightningEye.Shared.Models;
 using Galdetix.LightningEye.Shared.Models.Config;
 using System.Net;

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Hosting.WindowsServices;
-using Galdetix.LightningEye.Server.Interfaces;
 using Galdetix.LightningEye.Shared.Models;
 
 namespace Galdetix.LightningEye.Server.Services;

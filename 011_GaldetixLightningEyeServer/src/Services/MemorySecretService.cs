@@ -1,5 +1,4 @@
 using Galdetix.LightningEye.Server.Helpers;
-using Galdetix.LightningEye.Server.Interfaces;
 
 namespace Galdetix.LightningEye.Server.Services;
 

@@ -16,12 +16,12 @@ public class SecretService : ISecretService {
 	/// <summary>
 	/// Ensures a secret exists for the given target. Loads if present, generates if not.
 	/// </summary>
-	public bool Ensure(string target, string username, out (string username, string password) credential) {
+	public bool Ensure(string target, string username, out (string Username, string Password) credential) {
 		// Only an empty password with Found, or NotFound, reach generation; Error returns false so
 		// a secret that may exist is not overwritten.
 		var result = SecretHelper.LoadSecret(target, _logger, out credential);
 
-		if (result == SecretLoadResult.Found && !string.IsNullOrEmpty(credential.password)) {
+		if (result == SecretLoadResult.Found && !string.IsNullOrEmpty(credential.Password)) {
 			return true;
 		}
 
@@ -39,7 +39,7 @@ public class SecretService : ISecretService {
 		}
 
 		// Saving failed: check whether it exists under a different username.
-		if (TryLoad(target, out credential) && !string.IsNullOrEmpty(credential.password)) {
+		if (TryLoad(target, out credential) && !string.IsNullOrEmpty(credential.Password)) {
 			return true;
 		}
 
@@ -70,8 +70,8 @@ public class SecretService : ISecretService {
 		switch (result) {
 			// A Found entry with an empty password is handled as missing and falls through to the
 			// file check.
-			case SecretLoadResult.Found when !string.IsNullOrEmpty(credential.password):
-				return credential.password;
+			case SecretLoadResult.Found when !string.IsNullOrEmpty(credential.Password):
+				return credential.Password;
 
 			case SecretLoadResult.Error:
 				throw new InvalidOperationException(
@@ -102,7 +102,7 @@ public class SecretService : ISecretService {
 		return SecretHelper.SaveSecret(target, username, password, _logger);
 	}
 
-	public bool TryLoad(string target, out (string username, string password) credential) {
+	public bool TryLoad(string target, out (string Username, string Password) credential) {
 		return SecretHelper.TryLoadSecret(target, _logger, out credential);
 	}
 

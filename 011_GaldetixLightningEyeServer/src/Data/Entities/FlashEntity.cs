@@ -10,7 +10,7 @@ public class FlashEntity
 	public int DistanceMeters { get; set; }
 	public int DirectionDegrees { get; set; }
 	public string FlashFlags { get; set; }
-	public string RawData { get; set; }
+	public string? RawData { get; set; }
 	public string Fingerprint { get; set; }
 	public DateTime CreatedAtUtc { get; set; }
 }

@@ -9,7 +9,7 @@ public class ServerNotificationEntity
 	public string Component { get; set; } = string.Empty;
 	public int? PreviousStatus { get; set; }
 	public int? CurrentStatus { get; set; }
-	public string Details { get; set; }
+	public string? Details { get; set; }
 	public DateTime CreatedAtUtc { get; set; }
 	public bool IsRead { get; set; }
 }

@@ -2,7 +2,7 @@ using Galdetix.LightningEye.Server.Data.Entities;
 using Galdetix.LightningEye.Shared.Helpers;
 using Galdetix.LightningEye.Shared.Models.Sensor;
 
-namespace Galdetix.LightningEye.Server.Data.Notification;
+namespace Galdetix.LightningEye.Server.Data.Mappers;
 
 public static class FlashMapper
 {

@@ -1,7 +1,7 @@
 using Galdetix.LightningEye.Server.Data.Entities;
 using Galdetix.LightningEye.Shared.Models.Sensor;
 
-namespace Galdetix.LightningEye.Server.Data.Notification;
+namespace Galdetix.LightningEye.Server.Data.Mappers;
 
 public static class SensorFlashStateMapper
 {

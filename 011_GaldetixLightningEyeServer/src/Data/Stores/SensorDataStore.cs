@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Galdetix.LightningEye.Server.Data.Entities;
+using Galdetix.LightningEye.Server.Data.Mappers;
 using Galdetix.LightningEye.Shared.Helpers;
 using Galdetix.LightningEye.Shared.Models.Sensor;
 
