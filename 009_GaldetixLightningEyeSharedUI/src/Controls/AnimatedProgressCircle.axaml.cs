@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Controls;
+using Avalonia.Styling;
 
 namespace Galdetix.LightningEye.SharedUI.Controls;
 

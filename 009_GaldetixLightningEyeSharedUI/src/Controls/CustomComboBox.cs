@@ -16,6 +16,8 @@ namespace Galdetix.LightningEye.SharedUI.Controls;
 /// </summary>
 public sealed class CustomComboBox : ComboBox
 {
+    protected override Type StyleKeyOverride => typeof(ComboBox);
+
     public CustomComboBox()
     {
     }

@@ -74,17 +74,17 @@ public static class NavigationExtensions
     }
 
     /// <summary>
-    /// Registers the view under the view model's type name, marking both view and view model as
-    /// default. The type-name key means two view models with the same simple name in different
-    /// namespaces would share one key.
+    /// Registers the view under the view model's type name, with both view and view model in the
+    /// service collection. The type-name key means two view models with the same simple name in
+    /// different namespaces would share one key. Returns the registry builder so calls can chain.
     /// </summary>
-    public static IViewConfigurationBuilder<TView> Register<[DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicConstructors)] TView,
+    public static INavigationRegistryBuilder Register<[DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicConstructors)] TView,
         [DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicConstructors)] TViewModel>(
         this INavigationRegistryBuilder builder, bool setRegionTarget = false,
         string region = "MainRegion")
     {
-        IViewConfigurationBuilder<TView> b = builder.RegisterView<TView>(typeof(TViewModel).Name, isDefault: true)
-            .WithViewModel<TViewModel>(isDefault: true);
+        IViewConfigurationBuilder<TView> b = builder.RegisterView<TView>(typeof(TViewModel).Name, registerInServiceCollection: true)
+            .WithViewModel<TViewModel>(registerInServiceCollection: true);
         // Only when asked is the view made the outlet target of the region, so ordinary
         // registrations leave the region's target unchanged.
         if (setRegionTarget)
@@ -92,6 +92,6 @@ public static class NavigationExtensions
             b.AsOutletTarget(region);
         }
 
-        return b;
+        return builder;
     }
 }

@@ -169,6 +169,8 @@ public class DialogService(IServiceProvider serviceProvider) : IDialogService, I
         //now compplete the task with the result for the user
         tcs.TrySetResult(result);
     }
+
+    public Task CloseDialogWithResult<T>(T result) => CloseDialogWithResult((object?)result);
     
     #endregion
 

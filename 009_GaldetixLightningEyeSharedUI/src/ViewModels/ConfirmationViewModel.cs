@@ -89,13 +89,15 @@ public partial class ConfirmationViewModel : BaseDialogViewModel
             Title = data.Title;
             SubTitle = data.SubTitle;
             DialogType = data.DialogType;
-            IsSingleButton = data.IsSingleButton;
+            // A dialog that may not be cancelled or popped shows the single Done button.
+            IsSingleButton = data.IsSingleButton || data.preventPop || !data.allowCancel;
+            var confirmText = data.ConfirmText ?? data.primaryButtonText;
             // Without ConfirmText, the confirm label becomes "Confirm" rather than the field
             // default "Yes", which only shows if InitializeAsync never receives Params.
-            ConfirmButtonText = data.ConfirmText ?? "Confirm";
+            ConfirmButtonText = confirmText ?? "Confirm";
             // The single ConfirmText feeds both labels, so a custom text replaces both the confirm
             // and the done button.
-            DoneButtonText = data.ConfirmText ?? "Done";
+            DoneButtonText = confirmText ?? "Done";
         }
         
         return base.InitializeAsync(param);
@@ -110,7 +112,12 @@ public partial class ConfirmationViewModel : BaseDialogViewModel
     
     #region Inner Types
 
-    public record Params(string Title, string SubTitle, ConfirmationDialogType DialogType, bool IsSingleButton = false, string ConfirmText = null);
+    /// <summary>
+    /// primaryButtonText is the callers' other name for ConfirmText; allowCancel false or preventPop
+    /// true leave only the Done button, as IsSingleButton does.
+    /// </summary>
+    public record Params(string Title, string SubTitle, ConfirmationDialogType DialogType = ConfirmationDialogType.Warning, bool IsSingleButton = false, string ConfirmText = null,
+        bool allowCancel = true, bool preventPop = false, string primaryButtonText = null);
 
     #endregion
 }

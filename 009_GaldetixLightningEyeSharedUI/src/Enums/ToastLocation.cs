@@ -1,0 +1,7 @@
+namespace Galdetix.LightningEye.SharedUI.Enums;
+
+public enum ToastLocation
+{
+    Top,
+    Bottom
+}

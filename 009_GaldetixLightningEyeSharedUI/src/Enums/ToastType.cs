@@ -1,0 +1,9 @@
+namespace Galdetix.LightningEye.SharedUI.Enums;
+
+public enum ToastType
+{
+    Info,
+    Success,
+    Error,
+    ConfigChange
+}
