@@ -43,7 +43,7 @@ internal class Program
             CleanupProgramFilesResiduals(Log);
 
             var dataFolder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                CommonDataFolder,
                 "Galdetix", "Lightning Eye");
             Log($"Removing data folder: {dataFolder}");
             if (Directory.Exists(dataFolder))
@@ -64,7 +64,7 @@ internal class Program
             }
 
             var galdetixParent = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                CommonDataFolder,
                 "Galdetix");
             if (Directory.Exists(galdetixParent))
             {
@@ -113,6 +113,11 @@ internal class Program
             return 0;
         }
     }
+
+    // Off Windows there is no machine-wide ProgramData: the folder the tool runs from stands in for it, as the empty
+    // ProgramFiles path already makes it do for Program Files.
+    private static string CommonDataFolder => OperatingSystem.IsWindows()
+        ? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) : Directory.GetCurrentDirectory();
 
     private static void RemoveCertificates(Action<string> log)
     {
@@ -202,7 +207,7 @@ internal class Program
     private static async Task DeactivateTunnelAsync(Action<string> log)
     {
         var tunnelInfoPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            CommonDataFolder,
             "Galdetix", "Lightning Eye", "tunnel-info.json");
 
         log("Deactivating tunnel...");
