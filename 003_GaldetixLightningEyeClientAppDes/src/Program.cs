@@ -4,6 +4,7 @@ using Serilog;
 using System;
 using System.Diagnostics;
 using Galdetix.LightningEye.ClientApp;
+using Galdetix.LightningEye.SharedUI;
 
 namespace Galdetix.LightningEye.ClientApp.Desktop;
 

@@ -67,7 +67,7 @@ public class App : Application
 
     private IHost Host { get; }
 
-    private static void RegisterUnhandledExceptionHandlers(ILogger logger)
+    private static void RegisterUnhandledExceptionHandlers(Microsoft.Extensions.Logging.ILogger logger)
     {
         UnhandledExceptionHandler.Register(logger);
 
@@ -108,6 +108,8 @@ public class App : Application
         return Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
             .ConfigureAppConfiguration((ctx, cfg) =>
             {
+                // The desktop start ships appsettings.json beside the program (RemoteAccess:UrlTemplate).
+                cfg.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), optional: true);
                 cfg.AddSharedLoggingSettings().AddEnvironmentVariables();
             })
             .UseLogging()
@@ -126,7 +128,7 @@ public class App : Application
                 // the Serilog setup from UseLogging picks it up.
                 var logFileFullPath = Path.Combine(logFolder, "log-.txt");
 
-                context.Configuration.SetFileSinkPath(logFileFullPath);
+                LoggingSetup.SetFileSinkPath(context.Configuration, logFileFullPath);
 
                 ConfigureServices(services);
                 ConfigureApiClient(services);

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using System;
+using UXDivers.Navigation.Observables;
 
 namespace Galdetix.LightningEye.ClientApp.Controls;
 

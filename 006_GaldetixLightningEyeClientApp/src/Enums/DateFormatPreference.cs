@@ -8,10 +8,10 @@ namespace Galdetix.LightningEye.ClientApp.Enums;
 public enum DateFormatPreference
 {
     [Display(Name = "date_format_preference_ddmmyyyy")]
-    DDMMYYYY,
+    DdMmYyyy,
 
     [Display(Name = "date_format_preference_mmddyyyy")]
-    MMDDYYYY,
+    MmDdYyyy,
 
     [Display(Name = "date_format_preference_yyyymmdd")]
     YYYYMMDD

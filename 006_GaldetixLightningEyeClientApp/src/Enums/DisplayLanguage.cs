@@ -8,7 +8,7 @@ namespace Galdetix.LightningEye.ClientApp.Enums;
 public enum DisplayLanguage
 {
     [Display(Name = "english_uk")]
-    EnglishUk,
+    English,
 
     [Display(Name = "english_us")]
     EnglishUs,
@@ -18,4 +18,22 @@ public enum DisplayLanguage
 
     [Display(Name = "spanish")]
     Spanish,
+
+    [Display(Name = "german")]
+    German,
+
+    [Display(Name = "italian")]
+    Italian,
+
+    [Display(Name = "chinese")]
+    Chinese,
+
+    [Display(Name = "romanian")]
+    Romanian,
+
+    [Display(Name = "japanese")]
+    Japanese,
+
+    [Display(Name = "polish")]
+    Polish,
 }

@@ -8,7 +8,7 @@ namespace Galdetix.LightningEye.ClientApp.Enums;
 public enum DistanceUnitsPreference
 {
     [Display(Name = "distance_units_preference_kilometres")]
-    Kilometres,
+    Km,
 
     [Display(Name = "distance_units_preference_miles")]
     Miles,

@@ -11,5 +11,7 @@ public enum OperationalMode
     FSG,
 
     [Display(Name = "operational_mode_maintenance")]
-    MaintenanceMode
+    MaintenanceMode,
+
+    Operational
 }

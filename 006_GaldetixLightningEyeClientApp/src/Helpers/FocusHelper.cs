@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using UXDivers.Navigation.Observables;
 
 namespace Galdetix.LightningEye.ClientApp.Helpers;
 

@@ -18,6 +18,9 @@ public class ActiveModule
         ModulesEnum.ExtendedHeater => "Extended Heater",
         ModulesEnum.LightningEye => "Lightning Eye",
         ModulesEnum.FlashSignalGenerator => "Flash Signal Generator",
+        ModulesEnum.TransmitSensor => "TS",
+        ModulesEnum.SignalConditioning => "SC",
+        ModulesEnum.StateConditioning => "STC",
         _ => $"Module {(int)module}"
     };
 }

@@ -382,7 +382,7 @@ public class FlashService : IFlashService
     private void TryBringWindowToFront()
     {
         var settings = _systemSettingsService.GetUserSettings();
-        if (settings.JumpToFront != YesNo.Yes)
+        if (settings.JumpToFront != ApplicationBehavior.Enabled)
             return;
 
         _systemSettingsService.RequestBringWindowToFront();

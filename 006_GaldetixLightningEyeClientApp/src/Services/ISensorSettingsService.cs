@@ -55,7 +55,7 @@ public interface ISensorSettingsService
     bool IsSensorAvailable { get; }
     event EventHandler<bool> SensorAvailabilityChanged;
 
-    (AlertLevel Level, DateTimeOffset When)? GetLastKnownStatus(string sensorId);
+    (AlertLevel AlertLevel, DateTimeOffset Timestamp)? GetLastKnownStatus(string sensorId);
 
     /// <summary>
     /// Seeds sensor availability from the latest broadcast, before live updates arrive.

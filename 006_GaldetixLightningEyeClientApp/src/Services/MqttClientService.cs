@@ -174,7 +174,7 @@ public class MqttClientService : IMqttClientService, INotifyPropertyChanged
                 _logger.LogWarning("MQTT token rejected, attempting to refresh token");
                 var refreshResult = await _authenticationService.ForceRefreshTokenAsync();
 
-                if (refreshResult == RefreshResult.Success)
+                if (refreshResult == RefreshResult.Refreshed)
                 {
                     _logger.LogInformation("Token refreshed, retrying MQTT connection");
                     var retryResult = await ConnectAndSubscribeDiscoveryAsync(user.Username);
@@ -565,7 +565,7 @@ public class MqttClientService : IMqttClientService, INotifyPropertyChanged
             if (connectResult == MqttConnectionResult.NotAuthorized)
             {
                 var refreshResult = await _authenticationService.ForceRefreshTokenAsync();
-                if (refreshResult == RefreshResult.Success)
+                if (refreshResult == RefreshResult.Refreshed)
                 {
                     connectResult = await ConnectAsync(user.Username);
                 }

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Galdetix.LightningEye.ClientApp.Api;
 using Galdetix.LightningEye.Shared.Helpers;
 using Galdetix.LightningEye.Shared.Models;
 using Galdetix.LightningEye.Shared.Models.Sensor;

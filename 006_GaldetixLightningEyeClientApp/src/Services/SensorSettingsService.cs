@@ -120,7 +120,7 @@ namespace Galdetix.LightningEye.ClientApp.Services
                 {
                     // Only a disconnect is acted on; reconnecting does not mark the sensor
                     // available until a broadcast arrives.
-                    if (_mqttService.ConnectionState == ConnectionState.Disconnected)
+                    if (_mqttService.ConnectionState == MqttConnectionState.Disconnected)
                     {
                         UpdateAvailability(false);
                     }

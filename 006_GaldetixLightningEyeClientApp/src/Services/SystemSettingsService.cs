@@ -205,7 +205,7 @@ public class SystemSettingsService : ISystemSettingsService
                 return;
             }
 
-            if (behavior == ApplicationBehavior.StartOnStartup)
+            if (behavior == ApplicationBehavior.Enabled)
             {
                 key.SetValue(StartupRegistryValueName, exePath);
                 _logger.LogInformation("Added application to Windows startup");

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galdetix.LightningEye.ClientApp.Models;
 using Galdetix.LightningEye.ClientApp.Services;
-using Galdetix.LightningEye.ClientApp.Views.Dialogs;
 using Galdetix.LightningEye.Shared.Models;
 using Galdetix.LightningEye.SharedUI.Enums;
 using Galdetix.LightningEye.SharedUI.Services;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Galdetix.LightningEye.ClientApp.Assets;
 using Galdetix.LightningEye.ClientApp.Enums;
-using Galdetix.LightningEye.ClientApp.Navigation.Models;
 using Galdetix.LightningEye.ClientApp.Services;
 using Galdetix.LightningEye.SharedUI.Enums;
 using Galdetix.LightningEye.SharedUI.Services;
@@ -155,7 +154,7 @@ public partial class LoginViewModel : ViewModelBase, IActivatable, IInitializabl
 					var httpsUrl = $"https://{discoveredIp}";
 					// The discovered address is not persisted, so it lasts only for this session
 					// unless a later manual login with RememberMe calls PersistUrl.
-					_apiBaseUrlService.SetBaseUrl(httpsUrl, persist: false);
+					_apiBaseUrlService.SetBaseUrl(httpsUrl, isRemote: false);
 					IsDiscovering = false;
 
 					IsLogingIn = true;
@@ -214,7 +213,7 @@ public partial class LoginViewModel : ViewModelBase, IActivatable, IInitializabl
 		var result = await _authenticationService.LoginAsync(
 			"admin",
 			"admin",
-			persistSession: false
+			rememberMe: false
 		);
 
 		if (result == LoginResult.Success)
@@ -227,7 +226,7 @@ public partial class LoginViewModel : ViewModelBase, IActivatable, IInitializabl
 		result = await _authenticationService.LoginAsync(
 			"local",
 			"local",
-			persistSession: false
+			rememberMe: false
 		);
 
 		if (result == LoginResult.Success)

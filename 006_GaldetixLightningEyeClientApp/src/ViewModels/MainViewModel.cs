@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galdetix.LightningEye.ClientApp.Assets;
 using Galdetix.LightningEye.ClientApp.Enums;
+using Galdetix.LightningEye.ClientApp.Helpers;
 using Galdetix.LightningEye.ClientApp.Models;
 using Galdetix.LightningEye.ClientApp.Services;
 using Galdetix.LightningEye.SharedUI.Enums;

@@ -119,7 +119,7 @@ public partial class MapViewModel : ViewModelBase, IActivatable, IInitializable
         WatchCollection(PreWarnings, UpdateHasFlags);
         WatchCollection(Warnings, UpdateHasFlags);
 
-        mapTheme = _systemSettingsService.CurrentTheme == AppTheme.Dark ? MapTheme.Dark : MapTheme.Light;
+        mapTheme = _systemSettingsService.CurrentTheme == AppThemePreference.Dark ? MapTheme.Dark : MapTheme.Light;
 
         // The flag is set only after all watchers and collections exist, so the timeframe watcher
         // registered above ignores changes made during construction; the initial load is then
@@ -202,7 +202,7 @@ public partial class MapViewModel : ViewModelBase, IActivatable, IInitializable
 
     private void OnThemeChanged(object? sender, EventArgs e)
     {
-        MapTheme = _systemSettingsService.CurrentTheme == AppTheme.Dark ? MapTheme.Dark : MapTheme.Light;
+        MapTheme = _systemSettingsService.CurrentTheme == AppThemePreference.Dark ? MapTheme.Dark : MapTheme.Light;
         RecalculateAllColors();
     }
 

@@ -264,7 +264,7 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
         var result = await ExecuteSaveOperationAsync(
             async () => await _sensorSettingsService.CalculateSiteCorrectionFactorAsync(ActualDistance, ReportedDistance),
             timeout: TimeSpan.FromSeconds(30),
-            showSuccessDialog: false);
+            showCommandsResultDialog: false);
 
         if (result is ConfigChangeState.Completed or ConfigChangeState.CompletedWithErrors)
         {
@@ -287,7 +287,7 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
         await ExecuteSaveOperationAsync(
             async () => await _sensorSettingsService.StartSiteCharacterisationAsync(),
             timeout: TimeSpan.FromSeconds(120),
-            showSuccessDialog: false);
+            showCommandsResultDialog: false);
     }
 
     [RelayCommand]
@@ -321,7 +321,7 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
         var result = await ExecuteSaveOperationAsync(
             async () => await _sensorSettingsService.ActivateModuleAsync(LicenseKey),
             timeout: TimeSpan.FromSeconds(30),
-            showSuccessDialog: false);
+            showCommandsResultDialog: false);
 
         if (result is ConfigChangeState.Completed or ConfigChangeState.CompletedWithErrors)
             LicenseKey = string.Empty;
@@ -335,10 +335,10 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
         var result = SelectedOperationalMode switch
         {
             OperationalMode.FSG =>
-                await ExecuteSaveOperationAsync(() => _sensorSettingsService.StartFlashSignalGeneratorAsync(), showSuccessDialog: false),
+                await ExecuteSaveOperationAsync(() => _sensorSettingsService.StartFlashSignalGeneratorAsync(), showCommandsResultDialog: false),
 
             OperationalMode.MaintenanceMode =>
-                await ExecuteSaveOperationAsync(() => _sensorSettingsService.PauseBtdAsync(), showSuccessDialog: false),
+                await ExecuteSaveOperationAsync(() => _sensorSettingsService.PauseBtdAsync(), showCommandsResultDialog: false),
 
             _ => ConfigChangeState.Invalid,
         };
@@ -362,7 +362,7 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
         await ExecuteSaveOperationAsync(
             () => _sensorSettingsService.RestoreFactorySettingsAsync(),
             timeout: TimeSpan.FromSeconds(30),
-            showSuccessDialog: false);
+            showCommandsResultDialog: false);
     }
 
     [RelayCommand]
@@ -381,15 +381,15 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
             await ExecuteSaveOperationAsync(
                 async () => commands = await _sensorSettingsService.GetDiagnosticFileAsync(),
                 timeout: TimeSpan.FromMinutes(5),
-                progressTitle: Resources.Diagnostic_Title,
-                progressMessage: Resources.Diagnostic_InitialMessage,
-                successDialogConfig: state => state switch
+                title: Resources.Diagnostic_Title,
+                initialMessage: Resources.Diagnostic_InitialMessage,
+                getConfirmationParams: state => state switch
                 {
                     ConfigChangeState.Completed => (Resources.Diagnostic_Title, Resources.Diagnostic_Success, ConfirmationDialogType.Success),
                     ConfigChangeState.CompletedWithErrors => (Resources.Diagnostic_Title, Resources.Diagnostic_CompletedWithWarnings, ConfirmationDialogType.Warning),
                     _ => (Resources.Diagnostic_Title, Resources.Diagnostic_Failed, ConfirmationDialogType.Error),
                 },
-                showSuccessDialog: false);
+                showCommandsResultDialog: false);
         }
         finally
         {
@@ -412,7 +412,7 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
 
         // The commands may change any setting, so the screen reloads after success.
         var result = await ExecuteSaveOperationAsync(
-            async () => _ = await _sensorSettingsService.ExecuteCommandsFromFileAsync(filePath),
+            async () => await _sensorSettingsService.ExecuteCommandsFromFileAsync(filePath),
             timeout: TimeSpan.FromMinutes(5));
 
         if (result is ConfigChangeState.Completed or ConfigChangeState.CompletedWithErrors)

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using Galdetix.LightningEye.ClientApp.ViewModels.ApplicationSettings;
 
 
 namespace Galdetix.LightningEye.ClientApp.Views;

@@ -9,22 +9,10 @@ namespace Galdetix.LightningEye.ClientApp.Views;
 /// <summary>
 /// Markup and bindings come from the paired axaml file.
 /// </summary>
-public class LightningSettingsView : UserControl
+public partial class LightningSettingsView : UserControl
 {
     public LightningSettingsView()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// Passing false skips loading the XAML, leaving the control without its markup-defined
-    /// content.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

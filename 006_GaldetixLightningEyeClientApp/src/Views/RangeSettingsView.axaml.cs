@@ -10,11 +10,6 @@ using Avalonia.Themes.Fluent;
 using CommunityToolkit.Mvvm.Messaging;
 using Refit;
 using Galdetix.LightningEye.Shared.Models.Sensor;
-using Galdetix.LightningEye.Shared.Services.AppService;
-using Galdetix.LightningEye.Shared.Services.AppService.Models;
-using Galdetix.LightningEye.Shared.Services.DataService.Backend.API;
-using Galdetix.LightningEye.Shared.ViewModels;
-using Galdetix.LightningEye.Shared.ViewModels.Backend.Settings;
 using System.ComponentModel.DataAnnotations;
 using System.Net.NetworkInformation;
 

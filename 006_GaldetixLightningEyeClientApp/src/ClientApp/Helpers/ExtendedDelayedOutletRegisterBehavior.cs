@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using UXDivers.Navigation.Avalonia;
 using UXDivers.Navigation.Avalonia.Behaviors;
+using UXDivers.Navigation.Observables;
 using UXDivers.Navigation.Outlets;
 
 namespace ClientApp.Helpers;
