@@ -1,8 +1,11 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Galdetix.LightningEye.Shared.Models;
 
 namespace LightningEye.Server.Tests;
 
@@ -16,6 +19,8 @@ public sealed class ServerFixture : IDisposable
     public readonly string DataPath = Directory.CreateTempSubdirectory("lightning-eye-").FullName;
     public readonly int HttpsPort = FreePort(SocketType.Stream, ProtocolType.Tcp);
     public readonly int UdpPort = FreePort(SocketType.Dgram, ProtocolType.Udp);
+    /// <summary>The plain HTTP port the remote-access tunnel forwards to; it counts as remote.</summary>
+    public readonly int TunnelPort = FreePort(SocketType.Stream, ProtocolType.Tcp);
     public readonly WebApplicationFactory<Program> Factory = new();
 
     /// <summary>The sensor stand-in's process; lines written to its standard input drive it.</summary>
@@ -49,16 +54,59 @@ public sealed class ServerFixture : IDisposable
         Environment.SetEnvironmentVariable("Paths__DataPath", DataPath);
         Environment.SetEnvironmentVariable("ServerApi__Database__DataPath", DataPath);
         Environment.SetEnvironmentVariable("ServerApi__HttpsPort", HttpsPort.ToString());
-        Environment.SetEnvironmentVariable("ServerApi__LocalTunnelPort", FreePort(SocketType.Stream, ProtocolType.Tcp).ToString());
+        Environment.SetEnvironmentVariable("ServerApi__LocalTunnelPort", TunnelPort.ToString());
         Environment.SetEnvironmentVariable("Discovery__UdpPort", UdpPort.ToString());
 
         Factory.UseKestrel();
-        Factory.StartServer();
+        try
+        {
+            Factory.StartServer();
+        }
+        catch
+        {
+            // Dispose does not run when the constructor throws, and the stand-in would outlive the run.
+            Sensor.Kill();
+            throw;
+        }
 
         Tcp = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator })
         {
             BaseAddress = new Uri($"https://127.0.0.1:{HttpsPort}")
         };
+    }
+
+    private int _clients = 1;
+
+    /// <summary>
+    /// A client of the HTTPS port (or of the tunnel port) from a loopback address of its own, 127.0.0.2 and
+    /// on, since the login rate limit counts per address.
+    /// </summary>
+    public HttpClient NewClient(bool tunnel = false)
+    {
+        var n = Interlocked.Increment(ref _clients);
+        var source = new IPEndPoint(new IPAddress([127, 0, (byte)(n / 256), (byte)(n % 256)]), 0);
+        return new HttpClient(new SocketsHttpHandler
+        {
+            SslOptions = { RemoteCertificateValidationCallback = delegate { return true; } },
+            ConnectCallback = async (context, ct) =>
+            {
+                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                socket.Bind(source);
+                await socket.ConnectAsync(context.DnsEndPoint, ct);
+                return new NetworkStream(socket, ownsSocket: true);
+            }
+        }) { BaseAddress = new Uri(tunnel ? $"http://127.0.0.1:{TunnelPort}" : $"https://127.0.0.1:{HttpsPort}") };
+    }
+
+    /// <summary>Logs in over HTTPS; the client sends the access token.</summary>
+    public async Task<HttpClient> LoginAsync(string user, string password)
+    {
+        var client = NewClient();
+        var response = await client.PostAsJsonAsync("/api/auth/login", new LoginRequest(user, password));
+        response.EnsureSuccessStatusCode();
+        var login = await response.Content.ReadFromJsonAsync<LoginResponse>();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login!.Token.AccessToken);
+        return client;
     }
 
     private static int FreePort(SocketType socketType, ProtocolType protocolType)
