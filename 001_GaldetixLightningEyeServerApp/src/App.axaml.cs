@@ -17,7 +17,6 @@ using Galdetix.LightningEye.ServerApp.Configuration;
 using Galdetix.LightningEye.ServerApp.ViewModels;
 using Galdetix.LightningEye.ServerApp.Views;
 using Galdetix.LightningEye.Shared.Logging;
-using Galdetix.LightningEye.SharedUI.Configuration;
 using Galdetix.LightningEye.SharedUI.Services;
 using Galdetix.LightningEye.SharedUI.ViewModels;
 using Galdetix.LightningEye.SharedUI.Views;

@@ -13,7 +13,7 @@ public static class RemoteAccessTerms
     /// the version TunnelAPI expects in an activation - bump both together whenever the wording
     /// changes. It is checked by the server, not merely recorded.
     /// </summary>
-    public const string Version = "1.0";
+    public const string CurrentVersion = "1.0";
 
     /// <summary>The Remote Access terms text, embedded in the build from RemoteAccessTerms.txt.</summary>
     public static string LoadText()

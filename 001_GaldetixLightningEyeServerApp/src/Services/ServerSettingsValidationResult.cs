@@ -2,7 +2,6 @@ using System.IO.Ports;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Galdetix.LightningEye.ServerApp.Models;
-using Galdetix.LightningEye.ServerApp.Models.Settings;
 
 namespace Galdetix.LightningEye.ServerApp.Services;
 

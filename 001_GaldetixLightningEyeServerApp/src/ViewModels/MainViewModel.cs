@@ -11,8 +11,6 @@ using Galdetix.LightningEye.ServerApp.Enums;
 using Galdetix.LightningEye.ServerApp.Helpers;
 using Galdetix.LightningEye.ServerApp.Models;
 using Galdetix.LightningEye.ServerApp.Services;
-using Galdetix.LightningEye.ServerApp.ViewModels.Dialog;
-using Galdetix.LightningEye.Shared.Enums;
 using Galdetix.LightningEye.Shared.Helpers;
 using Galdetix.LightningEye.SharedUI.Enums;
 using UXDivers.Navigation;

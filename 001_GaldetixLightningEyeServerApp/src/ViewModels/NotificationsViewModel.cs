@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Galdetix.LightningEye.ServerApp.Models;
 using Galdetix.LightningEye.ServerApp.Services;
-using Galdetix.LightningEye.Shared.Enums;
 using Galdetix.LightningEye.SharedUI.ViewModels;
 using UXDivers.Navigation;
 

@@ -221,7 +221,7 @@ public partial class ServerSettingsViewModel : ViewModelBase, IActivatableAsync
             // is always stopped and restarted even when validation then rejects the input.
             if (await _serverSettingsService.IsServerRunning())
             {
-                await _dialogService.UpdateProgressLoader("Stopping server...", 20);
+                await _dialogService.UpdateProgressLoader("Stopping server...", 0.2);
                 await _serverSettingsService.StopServerAsync();
                 restartNeeded = true;
             }
@@ -250,7 +250,7 @@ public partial class ServerSettingsViewModel : ViewModelBase, IActivatableAsync
                     // Restart server if it was stopped but validation failed
                     if (restartNeeded)
                     {
-                        await _dialogService.UpdateProgressLoader("Restarting server...", 80);
+                        await _dialogService.UpdateProgressLoader("Restarting server...", 0.8);
                         await _serverSettingsService.StartServerAsync();
                         restartNeeded = false;
                     }
@@ -259,7 +259,7 @@ public partial class ServerSettingsViewModel : ViewModelBase, IActivatableAsync
                     return;
                 }
 
-                await _dialogService.UpdateProgressLoader("Saving configuration...", 40);
+                await _dialogService.UpdateProgressLoader("Saving configuration...", 0.4);
                 await _serverSettingsService.SaveAsync(
                     _serverConfig!,
                     _serverPath,
@@ -312,7 +312,7 @@ public partial class ServerSettingsViewModel : ViewModelBase, IActivatableAsync
     }
 
     [RelayCommand]
-    private async Task StopStartServer()
+    private async Task ToggleServer()
     {
         // The action follows the cached IsServerRunning flag rather than a fresh query, so the
         // dialog matches what the page currently shows.

@@ -30,7 +30,7 @@ public partial class MainWindow : Window {
 			? "app-icon.ico"
 			: "app-icon-dark.ico";
 
-		System.Uri uri = new( $"avares://Lightning Eye Server Setup/Assets/{iconFile}" );
+		System.Uri uri = new( $"avares://ServerApp/Assets/{iconFile}" );
 
 		this.Icon = new WindowIcon( AssetLoader.Open( uri ) );
 	}

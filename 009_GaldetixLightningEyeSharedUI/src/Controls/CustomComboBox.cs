@@ -12,7 +12,7 @@ using Avalonia.Rendering;
 namespace Galdetix.LightningEye.SharedUI.Controls;
 
 /// <summary>
-/// ComboBox that adds error-display properties for its template to use. It has no logic of its own.
+/// ComboBox with the theme's ComboBox look and an error shown below it, as on CustomTextBox.
 /// </summary>
 public sealed class CustomComboBox : ComboBox
 {
@@ -58,4 +58,14 @@ public sealed class CustomComboBox : ComboBox
     }
 
     #endregion
+
+    protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+    {
+        base.OnPropertyChanged(change);
+
+        if (change.Property == HasErrorProperty || change.Property == ErrorMessageProperty)
+        {
+            DataValidationErrors.SetErrors(this, HasError ? [ErrorMessage ?? string.Empty] : null);
+        }
+    }
 }
