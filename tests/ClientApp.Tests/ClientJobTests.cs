@@ -15,6 +15,7 @@ public class ClientJobTests
     [AvaloniaFact]
     public async Task Start_opens_the_window_on_the_login_screen()
     {
+        ServerFixture.NewClientServices();
         var window = new MainWindow();
         window.Show();
 

@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Galdetix.LightningEye.ClientApp;
 
 [assembly: AvaloniaTestApplication(typeof(ClientApp.Tests.TestApp))]
+// One App for the run, as in the program: its start removes a binding validator that is registered once.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ClientApp.Tests;
