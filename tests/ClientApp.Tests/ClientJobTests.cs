@@ -79,7 +79,11 @@ public class MapTests
         window.Show();
         Dispatcher.UIThread.RunJobs();
 
-        using var frame = Avalonia.Headless.HeadlessWindowExtensions.CaptureRenderedFrame(window)!;
+        // A busy machine may not have drawn the first frame yet.
+        Avalonia.Media.Imaging.WriteableBitmap? captured = null;
+        for (var i = 0; i < 20 && captured is null; i++)
+            captured = Avalonia.Headless.HeadlessWindowExtensions.CaptureRenderedFrame(window);
+        using var frame = captured!;
         using var pixels = frame.Lock();
         // 10 km at the equator is 10000 / 305.75 = 32.7 pixels at zoom 9.
         var ring = ReadPixel(pixels, 200 + 33, 200);

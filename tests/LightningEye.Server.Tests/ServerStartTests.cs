@@ -96,8 +96,9 @@ public class ServerStartTests(ServerFixture server)
         }
 
         Assert.Contains(listed, IsServerApiConnected);
-        // Listing marks them read.
-        Assert.Equal(0, await server.Ipc.GetFromJsonAsync<int>("/ipc/server-notifications/unread-count"));
+        // Listing marks them read (newer health changes may have come meanwhile).
+        var again = (await server.Ipc.GetFromJsonAsync<ServerNotification[]>("/ipc/server-notifications"))!;
+        Assert.All(again.Where(n => listed.Any(l => l.Id == n.Id)), n => Assert.True(n.IsRead));
 
         static bool IsServerApiConnected(ServerNotification n) =>
             n.Type == ServerNotificationType.ServerApiMqttStatusChanged && n.CurrentStatus == (int)HealthStatus.Connected;
