@@ -35,6 +35,7 @@ sealed class Sensor(string id, string serialNumber)
     ushort activeFlags, statusFlags;
     int eField, relays, broadcastFlashes;
     bool broadcasting = true;
+    ModulesEnum[] modules = ActiveModules;
 
     /// <summary>
     /// The STATUS message, or null while broadcasts are stopped. Its 4 flash blocks carry the flashes not broadcast
@@ -121,10 +122,11 @@ sealed class Sensor(string id, string serialNumber)
                     _ when Query(HeaderType.FlashParams) => Reply(HeaderType.FlashParams, [flashes.Count, Math.Max(flashes.Count - 1, 0)]),
                     _ when Query(HeaderType.FlashData) => FlashData(Number(a[0], 0, int.MaxValue)),
                     _ when Query(HeaderType.TunnelSecretCode) => Reply(HeaderType.TunnelSecretCode, [tunnelCode]),
-                    _ when Query(HeaderType.ModuleActList) => Reply(HeaderType.ModuleActList, ActiveModules.Select(m => (object)(int)m).ToArray()),
+                    _ when Query(HeaderType.ModuleActList) => Reply(HeaderType.ModuleActList, modules.Select(m => (object)(int)m).ToArray()),
                     // Stand-in only, for tests: ALERT,level[,active flags hex[,status flags hex[,E-field]]] and
-                    // FLASH,distance m,direction deg[,flags] (a flash now).
+                    // FLASH,distance m,direction deg[,flags] (a flash now), MODULES[,module id...] (the active modules).
                     _ when verb == "ALERT" => Do(() => SetAlert(a)),
+                    _ when verb == "MODULES" => Do(() => modules = a.Select(m => (ModulesEnum)Number(m, 0, 255)).ToArray()),
                     _ when verb == "FLASH" => Do(() => flashes.Add((DateTime.UtcNow, int.Parse(a[0], Inv), int.Parse(a[1], Inv), a.Length > 2 ? a[2] : "0"))),
                     _ => Reply(HeaderType.Error, [cmd.Command, "unknown command"])
                 };
