@@ -263,7 +263,8 @@ public class App : Application
 
     private static void ConfigureApiClient(IServiceCollection services)
     {
-        services.AddRefitClient<ILightningEyeApi>()
+        // Enums go as numbers, as the server's minimal API reads them (Refit's default writes names).
+        services.AddRefitClient<ILightningEyeApi>(new RefitSettings(new SystemTextJsonContentSerializer(new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))))
             .ConfigureHttpClient(c =>
             {
                 // This address is never meant to be reached; BaseUrlOverrideHandler rewrites each

@@ -247,7 +247,7 @@ namespace Galdetix.LightningEye.ClientApp.Services
                 {
                     CommandOperationUpdated?.Invoke(this, update);
 
-                    if (update.State is ConfigChangeState.Failed or ConfigChangeState.Completed or ConfigChangeState.TimedOut)
+                    if (update.State is ConfigChangeState.Failed or ConfigChangeState.Completed or ConfigChangeState.CompletedWithWarnings or ConfigChangeState.TimedOut)
                     {
                         // The fields are cleared before the result is set, so a continuation that
                         // starts another diagnostic does not have its new source wiped.
@@ -267,7 +267,7 @@ namespace Galdetix.LightningEye.ClientApp.Services
             {
                 CommandOperationUpdated?.Invoke(this, update);
 
-                if (update.State == ConfigChangeState.Completed
+                if (update.State == ConfigChangeState.Completed || update.State == ConfigChangeState.CompletedWithWarnings
                     || update.State == ConfigChangeState.TimedOut
                     || update.State == ConfigChangeState.Failed)
                 {

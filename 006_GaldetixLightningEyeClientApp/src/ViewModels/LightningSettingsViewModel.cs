@@ -264,24 +264,24 @@ namespace Galdetix.LightningEye.ClientApp.ViewModels
             // reports that it must be lower than range 3. Range 1 passes because 5 is below 10, 8
             // and 30.
             if (Range1Radius < minRange)
-                error1 = string.Format(Resources.Validation_Range1MustBeGreaterThanMinFormat, minRange);
+                error1 = string.Format(Resources.Validation_Range1MustBeGreaterThanMinFormat, 1, minRange);
             else if (Range1Radius >= Range2Radius)
-                error1 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 2);
+                error1 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 1, 2);
             else if (Range1Radius >= Range3Radius)
-                error1 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 3);
+                error1 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 1, 3);
             else if (Range1Radius >= Range4Radius)
-                error1 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 4);
+                error1 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 1, 4);
 
             if (Range2Radius >= Range3Radius)
-                error2 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 3);
+                error2 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 2, 3);
             else if (Range2Radius >= Range4Radius)
-                error2 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 4);
+                error2 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 2, 4);
 
             if (Range3Radius >= Range4Radius)
-                error3 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 4);
+                error3 = string.Format(Resources.Validation_RangeMustBeLowerThanRangeFormat, 3, 4);
 
             if (Range4Radius > maxRange)
-                error4 = string.Format(Resources.Validation_Range1MustBeGreaterThanMinFormat, minRange);
+                error4 = string.Format(Resources.Validation_Range4MustBeLessThanMaxFormat, maxRange);
 
             Range1RadiusError = error1;
             Range2RadiusError = error2;
@@ -379,7 +379,8 @@ namespace Galdetix.LightningEye.ClientApp.ViewModels
             if (HasRangeErrors) return;
 
             var newSettings = LightningSettingsData.FromViewModel(this);
-            var saveResult = await ExecuteSaveOperationAsync(async () => { await _sensorSettingsService.SaveLightningSettingsAsync(newSettings); });
+            var saveResult = await ExecuteSaveOperationAsync(async () => { await _sensorSettingsService.SaveLightningSettingsAsync(newSettings); },
+                showCommandsResultDialog: true);
 
             // The baseline only moves when the sensor accepted the save. On any other result the
             // edits stay marked as unsaved.

@@ -242,7 +242,7 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
         var data = SensorSettingsData.FromViewModel(this);
 
         var result = await ExecuteSaveOperationAsync(
-            async () => await _sensorSettingsService.SaveSensorSettingsAsync(data));
+            async () => await _sensorSettingsService.SaveSensorSettingsAsync(data), showCommandsResultDialog: true);
 
         // A partial success still becomes the new baseline, because the sent values were at least
         // partly applied.
@@ -413,7 +413,7 @@ public partial class SensorSettingsViewModel : BaseSettingsViewModel, IActivatab
         // The commands may change any setting, so the screen reloads after success.
         var result = await ExecuteSaveOperationAsync(
             async () => await _sensorSettingsService.ExecuteCommandsFromFileAsync(filePath),
-            timeout: TimeSpan.FromMinutes(5));
+            timeout: TimeSpan.FromMinutes(5), showCommandsResultDialog: true);
 
         if (result is ConfigChangeState.Completed or ConfigChangeState.CompletedWithErrors)
             GetSettigs();
