@@ -577,7 +577,13 @@ namespace Galdetix.LightningEye.ClientApp.Services
             _expectingConfigUpdate = true;
 
             var initialUpdateTcs = new TaskCompletionSource<string>();
-            EventHandler<ConfigChangeUpdate> onInitialUpdate = (_, update) => initialUpdateTcs.TrySetResult(update.OperationId);
+            EventHandler<ConfigChangeUpdate> onInitialUpdate = (_, update) =>
+            {
+                // Tracked on the thread that brings the updates: the next ones may come before this
+                // method resumes on the UI thread, and would be dropped.
+                if (initialUpdateTcs.TrySetResult(update.OperationId))
+                    _currentOperationId = update.OperationId;
+            };
 
             try
             {
@@ -589,8 +595,8 @@ namespace Galdetix.LightningEye.ClientApp.Services
                 // whatever operation it belongs to. The handler is attached before publishing so a
                 // fast reply is not missed. If none arrives within 60 seconds, tracking is cleared
                 // and the caller gets an InvalidOperationException rather than a TimeoutException.
-                _currentOperationId = await initialUpdateTcs.Task.WaitAsync(TimeSpan.FromSeconds(60));
-                _logger.LogDebug("Started tracking config operation with ID: {OperationId}", _currentOperationId);
+                var operationId = await initialUpdateTcs.Task.WaitAsync(TimeSpan.FromSeconds(60));
+                _logger.LogDebug("Started tracking config operation with ID: {OperationId}", operationId);
             }
             catch (TimeoutException)
             {
