@@ -28,7 +28,19 @@ public class ClientJobTests
         }
 
         Assert.NotNull(login);
-        Assert.IsType<LoginViewModel>(login.DataContext);
+        var vm = Assert.IsType<LoginViewModel>(login.DataContext);
+
+        // The start's discovery (and a log-in, should a server answer) runs on: it must end before the next
+        // test, or it would navigate through that test's services.
+        var discovered = false;
+        for (var i = 0; i < 600 && !(discovered && (vm.ShowLoginForm || window.GetVisualDescendants().OfType<MainView>().Any())); i++)
+        {
+            discovered |= vm.IsDiscovering;
+            await Task.Delay(100);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -201,7 +201,8 @@ public class MainScreenTests(ServerFixture server)
             Assert.False(export.IsCompleted);
             Assert.Single(window.GetVisualDescendants().OfType<ExportDataDialogView>());
 
-            dialog.StartDate = DateTimeOffset.UtcNow.Date;
+            // From yesterday to tomorrow: a flash seen just before midnight, or after 23:59 where a day's range ends.
+            (dialog.StartDate, dialog.EndDate) = (DateTimeOffset.UtcNow.Date.AddDays(-1), DateTimeOffset.UtcNow.Date.AddDays(1));
             await dialog.ExportCommand.ExecuteAsync(null);
             await export;
             Assert.Contains(File.ReadLines(file).Select(l => JsonDocument.Parse(l).RootElement.GetProperty("Flashes")),

@@ -492,7 +492,10 @@ public class MqttClientService : IMqttClientService, INotifyPropertyChanged
                 return MqttConnectionResult.ConnectionFailed;
             }
 
-            ReportProgress(Resources.Login_WaitingForSensor, 0.6, MqttConnectionState.Connecting);
+            // The retained discovery and config can arrive before the subscription returns; a
+            // connection they have completed is not set back to Connecting.
+            if (!_connectionTcs.Task.IsCompleted)
+                ReportProgress(Resources.Login_WaitingForSensor, 0.6, MqttConnectionState.Connecting);
 
             // 3. Wait for discovery response or timeout (30 seconds to receive config)
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
