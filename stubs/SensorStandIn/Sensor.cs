@@ -127,7 +127,7 @@ sealed class Sensor(string id, string serialNumber)
                     // FLASH,distance m,direction deg[,flags] (a flash now), MODULES[,module id...] (the active modules).
                     _ when verb == "ALERT" => Do(() => SetAlert(a)),
                     _ when verb == "MODULES" => Do(() => modules = a.Select(m => (ModulesEnum)Number(m, 0, 255)).ToArray()),
-                    _ when verb == "FLASH" => Do(() => flashes.Add((DateTime.UtcNow, int.Parse(a[0], Inv), int.Parse(a[1], Inv), a.Length > 2 ? a[2] : "0"))),
+                    _ when verb == "FLASH" => Do(() => flashes.Add((WholeMilliseconds(DateTime.UtcNow), int.Parse(a[0], Inv), int.Parse(a[1], Inv), a.Length > 2 ? a[2] : "0"))),
                     _ => Reply(HeaderType.Error, [cmd.Command, "unknown command"])
                 };
             }
@@ -140,6 +140,9 @@ sealed class Sensor(string id, string serialNumber)
 
     static string Reply(HeaderType header, object[] fields) =>
         string.Join(',', [header.GetHeaderType().Header, .. fields.Select(f => Convert.ToString(f, Inv))]);
+
+    /// <summary>A flash time in whole milliseconds, as the server stores it, so a flash seen live and reloaded is one.</summary>
+    static DateTime WholeMilliseconds(DateTime time) => new(time.Ticks - time.Ticks % TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
 
     static string Do(Action action)
     {
