@@ -483,6 +483,10 @@ public class MqttClientService : IMqttClientService, INotifyPropertyChanged
 
             ReportProgress(Resources.Login_WaitingForSensor, 0.4, MqttConnectionState.Connecting);
 
+            // Reported before subscribing: the retained discovery and config can complete the
+            // connection before the subscription returns, and must not be set back to Connecting.
+            ReportProgress(Resources.Login_WaitingForSensor, 0.6, MqttConnectionState.Connecting);
+
             // 2. Subscribe to discovery topic
             var subscribed = await SubscribeAsync(MqttTopicHelper.DiscoveryTopic());
 
@@ -491,11 +495,6 @@ public class MqttClientService : IMqttClientService, INotifyPropertyChanged
                 ReportProgress(string.Empty, 0, MqttConnectionState.Disconnected);
                 return MqttConnectionResult.ConnectionFailed;
             }
-
-            // The retained discovery and config can arrive before the subscription returns; a
-            // connection they have completed is not set back to Connecting.
-            if (!_connectionTcs.Task.IsCompleted)
-                ReportProgress(Resources.Login_WaitingForSensor, 0.6, MqttConnectionState.Connecting);
 
             // 3. Wait for discovery response or timeout (30 seconds to receive config)
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
