@@ -134,15 +134,19 @@ public class LoginJobTests(ServerFixture server)
     internal static async Task<ConfirmationViewModel> WaitForDialog(Visual root) =>
         (ConfirmationViewModel)(await WaitFor<ConfirmationView>(root, 20)).DataContext!;
 
-    internal static async Task<T> WaitFor<T>(Visual root, int seconds) where T : Visual
+    internal static Task<T> WaitFor<T>(Visual root, int seconds) where T : Visual =>
+        Until(() => root.GetVisualDescendants().OfType<T>().FirstOrDefault(), seconds, "on screen");
+
+    /// <summary>Runs the UI thread's jobs and asks again every 100 ms until the probe finds something.</summary>
+    internal static async Task<T> Until<T>(Func<T?> probe, int seconds, string where) where T : class
     {
         for (var i = 0; i < seconds * 10; i++)
         {
             Dispatcher.UIThread.RunJobs();
-            if (root.GetVisualDescendants().OfType<T>().FirstOrDefault() is { } found)
+            if (probe() is { } found)
                 return found;
             await Task.Delay(100);
         }
-        throw new TimeoutException($"No {typeof(T).Name} on screen");
+        throw new TimeoutException($"No {typeof(T).Name} {where}");
     }
 }

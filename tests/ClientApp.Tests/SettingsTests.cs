@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Galdetix.LightningEye.ClientApp.Assets;
 using Galdetix.LightningEye.ClientApp.Enums;
@@ -197,16 +196,5 @@ public class SettingsTests(ServerFixture server) : IDisposable
             _window?.Close();
     }
 
-    private static async Task<T> Until<T>(Func<T?> probe) where T : class
-    {
-        for (var i = 0; i < 600; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } found)
-                return found;
-            await Task.Delay(100);
-        }
-
-        throw new TimeoutException($"No {typeof(T).Name} within a minute");
-    }
+    private static Task<T> Until<T>(Func<T?> probe) where T : class => LoginJobTests.Until(probe, 60, "within a minute");
 }
