@@ -72,8 +72,12 @@ public class BehaviorCollection<TTarget> : IBehaviorCollection<TTarget>  where T
             throw new ArgumentNullException(nameof(behavior));
         }
 
-        // A behavior replaced under the same key is never detached, so it stays attached to the
-        // parent.
+        // A behavior replaced under the same key is detached from the parent first.
+        if (_behaviors.TryGetValue(key, out var existing))
+        {
+            existing.Detach(Parent);
+        }
+
         _behaviors[key] = behavior;
         behavior.Attach(Parent);
     }
