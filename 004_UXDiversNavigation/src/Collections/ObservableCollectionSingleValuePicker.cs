@@ -20,6 +20,7 @@ public class ObservableCollectionSingleValuePicker<TIn, TOut> : DisposableObject
     private readonly Subject<ValueChangedEventArgs> _changed = new Subject<ValueChangedEventArgs>();
     private TOut _value;
     private TIn? _currentMatchingItem;
+    private readonly List<TIn> _hookedItems = new List<TIn>();
 
     /// <summary>
     /// Initializes a new instance of the ObservableCollectionSingleValuePicker class
@@ -43,6 +44,7 @@ public class ObservableCollectionSingleValuePicker<TIn, TOut> : DisposableObject
         foreach (var item in _sourceCollection)
         {
             item.PropertyChanged += OnPropertyChanged;
+            _hookedItems.Add(item);
         }
 
         // Initial update
@@ -88,6 +90,7 @@ public class ObservableCollectionSingleValuePicker<TIn, TOut> : DisposableObject
             {
                 // Subscribe to property changes from the new item
                 newItem.PropertyChanged += OnPropertyChanged;
+                _hookedItems.Add(newItem);
 
                 // Check if this new item passes the filter
                 if (_filter(newItem))
@@ -104,15 +107,24 @@ public class ObservableCollectionSingleValuePicker<TIn, TOut> : DisposableObject
             {
                 // Unsubscribe from property changes of the removed item
                 removedItem.PropertyChanged -= OnPropertyChanged;
+                _hookedItems.Remove(removedItem);
 
                 Update();
             }
         }
 
-        // A Reset carries no OldItems, so the handlers of items cleared this way are never
-        // detached.
+        // A Reset carries no OldItems, so the handlers of the tracked items are detached and the
+        // current items are hooked again.
         if (e.Action == NotifyCollectionChangedAction.Reset)
         {
+            foreach (var item in _hookedItems)
+                item.PropertyChanged -= OnPropertyChanged;
+            _hookedItems.Clear();
+            foreach (var item in _sourceCollection)
+            {
+                item.PropertyChanged += OnPropertyChanged;
+                _hookedItems.Add(item);
+            }
             Update();
         }
     }
@@ -127,10 +139,13 @@ public class ObservableCollectionSingleValuePicker<TIn, TOut> : DisposableObject
     private void Update()
     {
         var matchedItem = _sourceCollection.FirstOrDefault(i => _filter(i));
-        // If the matching item is the same as before, the value is not recomputed, even if the
-        // change altered what the converter would return.
+        // If the matching item is the same as before, the value is recomputed, since the
+        // change may have altered what the converter would return.
         if (EqualityComparer<TIn?>.Default.Equals(_currentMatchingItem, matchedItem))
+        {
+            Value = matchedItem != null ? _converter(matchedItem) : default!;
             return;
+        }
         
         _currentMatchingItem = matchedItem;
         // With no match, the value falls back to default(TOut), so observers see a change to null
