@@ -20,7 +20,12 @@ internal static class ServiceCollectionUtils
             {
                 // Open generics cannot be forwarded through a closed factory, so their
                 // registration is copied and builds new instances in the child.
-                if (serviceDescriptor.ImplementationType != null)
+                if (serviceDescriptor.IsKeyedService)
+                {
+                    // Keyed open generic: the descriptor is immutable, so it is copied with its key
+                    to.Add(serviceDescriptor);
+                }
+                else if (serviceDescriptor.ImplementationType != null)
                 {
                     // Register open generic implementation type directly
                     to.Add(new ServiceDescriptor(
