@@ -5,6 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 using UXDivers.Navigation.Avalonia;
 using UXDivers.Navigation.Avalonia.Controls;
 using UXDivers.Navigation.Avalonia.Helpers;
+using UXDivers.Navigation.Journal;
+using UXDivers.Navigation.Observables;
 using UXDivers.Navigation.Outlets;
 
 namespace UXDivers.Navigation.Tests;
@@ -154,5 +156,39 @@ public class NavigationTests
         Assert.False(outlet.CanGoBack);
         Assert.Equal(["activate", "deactivate", "activate"], viewModel.Calls);
         Assert.Equal(NavigationType.Back, viewModel.ActivatedWith!.Type);
+    }
+
+    [AvaloniaFact]
+    public async Task NavigationCanceledAfterTwoBackSteps_RestoresTheJournal_AndBackStillWorks()
+    {
+        var (navigation, outlet) = ShowShell();
+        await navigation.NavigateAbsoluteAsync<PageViewModel>(Region);
+        await navigation.NavigateAsync<OtherViewModel>(Region);
+        var second = outlet.Journal.CurrentEntry;
+        await navigation.NavigateAsync<OtherViewModel>(Region);
+        var entries = outlet.Journal.Entries.ToHashSet();
+        using var cancellation = new CancellationTokenSource();
+        using var cancelOnJournalMove = outlet.Journal.StateChanged.Subscribe(_ => cancellation.Cancel());
+
+        var result = await navigation.NavigateAsync(Region, NavigationPathBuilder.Relative().Back().Back(), cancellation.Token);
+
+        Assert.Equal(NavigationResultFailureReason.NavigationCanceled, result.FailureReason);
+        Assert.True(entries.SetEquals(outlet.Journal.Entries));
+        Assert.True((await navigation.NavigateBackAsync(Region)).Succeeded);
+        Assert.Same(second, outlet.Journal.CurrentEntry);
+    }
+
+    [AvaloniaFact]
+    public async Task AbsolutePathWithAModal_RootsTheModalOnThePageItOpensFrom()
+    {
+        var (navigation, outlet) = ShowShell();
+        await navigation.NavigateAbsoluteAsync<PageViewModel>(Region);
+
+        var result = await navigation.NavigateAsync(Region, NavigationPathBuilder.Absolute().To<PageViewModel>().Modal<OtherViewModel>());
+
+        Assert.True(result.Succeeded);
+        var page = Assert.Single(outlet.Journal.Entries, e => e.Type == INavigationJournalEntry.EntryType.Default);
+        Assert.Equal(page.Id, outlet.Journal.CurrentEntry!.RootId);
+        Assert.IsType<OtherView>(ActiveContent(outlet));
     }
 }

@@ -28,6 +28,7 @@ public class NavigationJournal : DisposableObject, INavigationJournal
     private readonly NavigationJournalEntryCollection _entries = new();
 
     private INavigationJournalEntry? _currentEntry;
+    private INavigationJournalEntry? _parseEntry;
     private readonly Subject<NavigationJournalStateChangedEventArgs> _stateChanged = new();
 
     public NavigationJournal(INavigationRegistry navigationRegistry)
@@ -229,8 +230,8 @@ public class NavigationJournal : DisposableObject, INavigationJournal
             }
 
             // Entries in the stacks that were added after the snapshot was created need to be removed.
-            removedEntries.AddRange(_backStack.Where(e => !snapshot.BackStack.Contains(e) && e != snapshot.CurrentEntry));
-            removedEntries.AddRange(_forwardStack.Where(e => !snapshot.ForwardStack.Contains(e) && e != snapshot.CurrentEntry));
+            removedEntries.AddRange(_backStack.Where(e => !snapshot.BackStack.Contains(e) && e != snapshot.CurrentEntry && !snapshot.ForwardStack.Contains(e)));
+            removedEntries.AddRange(_forwardStack.Where(e => !snapshot.ForwardStack.Contains(e) && e != snapshot.CurrentEntry && !snapshot.BackStack.Contains(e)));
 
             // Entries removed during the run, for example by a reset, are added back to the
             // collection.
@@ -266,12 +267,16 @@ public class NavigationJournal : DisposableObject, INavigationJournal
     private Operation[] ParseOperations(NavigationPath navigationPath)
     {
         var operations = new List<Operation>();
+        var parseBackStack = new Stack<INavigationJournalEntry>(_backStack.Reverse());
+        _parseEntry = _currentEntry;
 
         // An absolute path first clears all history, so the segments that follow start from an
         // empty journal.
         if (navigationPath.IsAbsolute)
         {
             operations.Add(new ResetOperation());
+            parseBackStack.Clear();
+            _parseEntry = null;
         }
 
         foreach (var segment in navigationPath.Segments)
@@ -279,6 +284,8 @@ public class NavigationJournal : DisposableObject, INavigationJournal
             if (segment.Type == NavigationSegmentType.Back)
             {
                 operations.Add(new PopOperation(segment.Parameters));
+                if (parseBackStack.Count > 0)
+                    _parseEntry = parseBackStack.Pop();
             }
             else
             {
@@ -295,7 +302,11 @@ public class NavigationJournal : DisposableObject, INavigationJournal
                         $"View with name '{segment.TargetName}' is not registered in the navigation registry.");
                 }
 
-                operations.Add(new PushOperation(CreateJournalEntry(segment, targetInfo)));
+                var entry = CreateJournalEntry(segment, targetInfo);
+                operations.Add(new PushOperation(entry));
+                if (_parseEntry != null)
+                    parseBackStack.Push(_parseEntry);
+                _parseEntry = entry;
             }
         }
 
@@ -305,8 +316,8 @@ public class NavigationJournal : DisposableObject, INavigationJournal
     private NavigationJournalEntry CreateJournalEntry(NavigationSegment segment,
         INavigationResolutionInfo targetInfo)
     {
-        // Root ids are worked out from the current entry at parse time, before any operation runs.
-        // In a path with several modal segments, each one gets the same root.
+        // Root ids are worked out at parse time from the entry each segment is opened from.
+        // In a run of consecutive modal segments, each one gets the same root.
         var rootEntryId = GetRootEntryIdForSegment(segment);
         return new NavigationJournalEntry(
             Guid.NewGuid().ToString(),
@@ -334,14 +345,14 @@ public class NavigationJournal : DisposableObject, INavigationJournal
     /// </summary>
     private string? GetModalRootEntryId()
     {
-        if (_currentEntry is null)
+        if (_parseEntry is null)
             return null; // No current entry, so no root
 
         // Check if any of the current entry stacks has a modal root
-        if (_currentEntry.Type == INavigationJournalEntry.EntryType.Modal)
-            return _currentEntry.RootId;
+        if (_parseEntry.Type == INavigationJournalEntry.EntryType.Modal)
+            return _parseEntry.RootId;
 
-        return _currentEntry.Id;
+        return _parseEntry.Id;
     }
 
     private void UpdateEntriesCollection(IEnumerable<INavigationJournalEntry> removedEntries,
