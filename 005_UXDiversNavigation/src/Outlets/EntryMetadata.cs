@@ -25,7 +25,7 @@ public class EntryMetadata : DisposableObservableObject
         {
             lock (_lock)
             {
-                return _children;
+                return _children.ToList();
             }
         }
     }
