@@ -136,11 +136,10 @@ public class NavigationRegistryBuilder : INavigationRegistryBuilder
         if (viewInfo == null) throw new ArgumentNullException(nameof(viewInfo));
 
         // Check for duplicate view names
-        var targetName = viewInfo.TargetType.FullName ?? viewInfo.TargetType.Name;
-        // Duplicates are found by target type name, ignoring case, not by the registered Name. Two
-        // registrations of one type under different names throw. Two types whose full names differ
-        // only in case also throw.
-        if (_targets.Any(v => string.Equals(v.TargetType.FullName ?? v.TargetType.Name, targetName, StringComparison.OrdinalIgnoreCase)))
+        var targetName = viewInfo.Name;
+        // Duplicates are found by the registered Name, ignoring case. One type may be registered
+        // under different names. Two names that differ only in case throw.
+        if (_targets.Any(v => string.Equals(v.Name, targetName, StringComparison.OrdinalIgnoreCase)))
         {
             throw new InvalidOperationException($"A view with the name '{targetName}' has already been registered.");
         }
