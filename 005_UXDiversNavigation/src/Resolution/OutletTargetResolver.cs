@@ -29,7 +29,7 @@ public class OutletTargetResolver(INavigationRegistry navigationRegistry) : IOut
 
     private static string ExtractTargetNameFromUri(Uri uri)
     {
-        var lastSegment = uri.Segments.LastOrDefault();
+        var lastSegment = uri.IsAbsoluteUri ? uri.Segments.LastOrDefault() : null;
         // Remove trailing slash if present
         return lastSegment?.TrimEnd('/') ?? uri.OriginalString.TrimStart('/');
     }
