@@ -120,6 +120,7 @@ internal class Transaction : DisposableObject
                 operation.Execute();
             }
 
+            _rollbackOperations.Clear();
             _pendingDisposables.Clear();
         }
     }
