@@ -36,6 +36,7 @@ public static class FocusHelper
         AutoFocusOnTextChangeProperty.Changed.AddClassHandler<Control>(OnAutoFocusOnTextChangeChanged);
         UnfocusOnCompleteProperty.Changed.AddClassHandler<Control>(OnUnfocusOnCompleteChanged);
         ConfirmKeyDownCommandProperty.Changed.AddClassHandler<Control>(OnConfirmKeyDownCommandChanged);
+        LostFocusCommandProperty.Changed.AddClassHandler<Control>(OnLostFocusCommandChanged);
     }
 
     public static string GetNextFocus(Control control) => control.GetValue(NextFocusProperty);
@@ -75,6 +76,11 @@ public static class FocusHelper
         UpdateEventSubscriptions(control);
     }
 
+    private static void OnLostFocusCommandChanged(Control control, AvaloniaPropertyChangedEventArgs e)
+    {
+        UpdateEventSubscriptions(control);
+    }
+
     private static void UpdateEventSubscriptions(Control control)
     {
         if (control is not TextBox textBox)
@@ -90,8 +96,9 @@ public static class FocusHelper
         var hasNextFocus = !string.IsNullOrWhiteSpace(GetNextFocus(control));
         var hasUnfocusOnComplete = GetUnfocusOnComplete(control);
         var hasConfirmCommand = GetConfirmKeyDownCommand(control) != null;
+        var hasLostFocusCommand = GetLostFocusCommand(control) != null;
 
-        if (hasNextFocus || hasUnfocusOnComplete || hasConfirmCommand)
+        if (hasNextFocus || hasUnfocusOnComplete || hasConfirmCommand || hasLostFocusCommand)
         {
             textBox.KeyDown += OnControlKeyDown;
             textBox.LostFocus += OnControlLostFocus;
