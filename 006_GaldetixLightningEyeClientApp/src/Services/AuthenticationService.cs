@@ -18,6 +18,7 @@ public class AuthenticationService : IAuthenticationService
     private AuthToken? _currentToken;
     private AppUser? _appUser;
     private StoredRefreshToken? _storedRefreshToken;
+    private bool _rememberMe;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="AuthenticationService"/> class.
@@ -113,6 +114,7 @@ public class AuthenticationService : IAuthenticationService
             // as an unknown error and nothing is stored.
             if (_currentToken != null && _appUser != null)
             {
+                _rememberMe = rememberMe;
                 if (rememberMe)
                 {
                     SaveTokenToStorage(_currentToken);
@@ -231,9 +233,12 @@ public class AuthenticationService : IAuthenticationService
             {
                 _currentToken = response.Token;
                 _appUser = response.User;
-                // A successful refresh always rewrites storage, even when the user signed in
-                // without remember-me; the new refresh token then persists across restarts.
-                SaveTokenToStorage(response.Token);
+                // A successful refresh rewrites storage only when the session was remembered, so
+                // a session-only sign-in does not persist across restarts.
+                if (_rememberMe)
+                {
+                    SaveTokenToStorage(response.Token);
+                }
                 _logger.LogInformation("Token force-refreshed successfully");
                 AuthenticationStateChanged?.Invoke(this, true);
                 return RefreshResult.Refreshed;
@@ -311,9 +316,12 @@ public class AuthenticationService : IAuthenticationService
             {
                 _currentToken = response.Token;
                 _appUser = response.User;
-                // As in the forced refresh, the new refresh token is written to storage regardless
-                // of the original remember-me choice.
-                SaveTokenToStorage(response.Token);
+                // As in the forced refresh, the new refresh token is written to storage only
+                // when the session was remembered.
+                if (_rememberMe)
+                {
+                    SaveTokenToStorage(response.Token);
+                }
                 _logger.LogInformation("Access token refreshed successfully");
                 return true;
             }
@@ -414,6 +422,7 @@ public class AuthenticationService : IAuthenticationService
                 if (storedToken.RefreshTokenExpirationDate > DateTime.UtcNow)
                 {
                     _storedRefreshToken = storedToken;
+                    _rememberMe = true;
                     _logger.LogInformation("Refresh token loaded from secure storage (access token will be obtained on first use)");
                 }
                 else
