@@ -428,7 +428,7 @@ public class MqttClientService : IMqttClientService, INotifyPropertyChanged
                 // The broker-assigned id is written back into the options so a later ConnectAsync
                 // reuses it. The response topic is derived from this id, so it must be set before
                 // subscribing.
-                _clientId = result.AssignedClientIdentifier;
+                _clientId = result.AssignedClientIdentifier ?? _options.ClientId;
                 // Update client options so future connections use the same client ID
                 _client.Options.ClientId = _clientId;
                 await SubscribeAsync(MqttTopicHelper.ResponseTopic(_clientId));
@@ -575,6 +575,13 @@ public class MqttClientService : IMqttClientService, INotifyPropertyChanged
             if (connectResult != MqttConnectionResult.Success)
             {
                 return new MqttClientPublishResult(null, MqttClientPublishReasonCode.UnspecifiedError, $"Connection failed: {connectResult}", []);
+            }
+            // Restore discovery and sensor subscriptions lost with the previous session
+            await SubscribeAsync(MqttTopicHelper.DiscoveryTopic());
+            foreach (var sensorId in _sensorIds)
+            {
+                await SubscribeAsync(MqttTopicHelper.SensorBroadcastTopic(sensorId));
+                await SubscribeAsync(MqttTopicHelper.SensorConfigTopic(sensorId));
             }
         }
 
