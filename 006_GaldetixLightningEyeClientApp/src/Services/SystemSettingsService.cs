@@ -124,13 +124,12 @@ public class SystemSettingsService : ISystemSettingsService
     }
 
     /// <summary>
-    /// Returns early when the theme is unchanged, so ThemeChanged fires only on a real change.
+    /// The theme variant is always applied, but ThemeChanged fires only on a real change.
     /// CurrentTheme is updated even when no Application exists yet.
     /// </summary>
     public void ApplyTheme(AppThemePreference theme, global::Avalonia.Application? app = null)
     {
-        if (CurrentTheme == theme)
-            return;
+        var changed = CurrentTheme != theme;
 
         CurrentTheme = theme;
         var application = app ?? global::Avalonia.Application.Current;
@@ -141,7 +140,8 @@ public class SystemSettingsService : ISystemSettingsService
                 : ThemeVariant.Light;
         }
 
-        ThemeChanged?.Invoke(this, EventArgs.Empty);
+        if (changed)
+            ThemeChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void ApplyLanguage(DisplayLanguage language)
