@@ -178,26 +178,27 @@ public partial class BaseSettingsViewModel : SharedUI.ViewModels.ViewModelBase, 
             await action();
 
             // Wait for completion or timeout
-            await _saveOperationTcs.Task.WaitAsync(actualTimeout);
+            var result = await _saveOperationTcs.Task.WaitAsync(actualTimeout);
 
             // Close loader
             await _dialogService.CloseLoader();
             // ExecuteOperationAsync also waits on the completion source, so a terminal update from
-            // the service is needed here too; the result value is ignored.
+            // the service is needed here too; a Failed result is reported as false.
             _saveOperationTcs = null;
             _lastUpdate = null;
 
-            return true;
+            return result != ConfigChangeState.Failed;
         }
         catch (TimeoutException)
         {
-            // On this path the spinner is not closed here and the completion source is not
-            // cleared.
+            // On this path the completion source is not cleared.
+            await _dialogService.CloseLoader();
             _dialogService.ShowToast(ToastType.Error, Resources.Common_OperationTimedOut);
             return false;
         }
         catch (Exception)
         {
+            await _dialogService.CloseLoader();
             _dialogService.ShowToast(ToastType.Error, Resources.Common_OperationFailed);
             return false;
         }
