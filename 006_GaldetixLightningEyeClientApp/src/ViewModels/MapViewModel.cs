@@ -27,6 +27,7 @@ public partial class MapViewModel : ViewModelBase, IActivatable, IInitializable
     private readonly DispatcherTimer _chartUpdateTimer;
     private readonly List<EFieldPoint> _rawEFieldBroadcasts;
     private bool _initialized;
+    private int _flashQueryVersion;
 
     [ObservableProperty] private GeoPosition mapCenter;
 
@@ -254,11 +255,12 @@ public partial class MapViewModel : ViewModelBase, IActivatable, IInitializable
     /// <summary>
     /// async void so the void-returning watch callback can start the reload; an exception thrown
     /// after the await is not returned to any caller. Both collections are cleared before the
-    /// await, and the results of a slower earlier call can still be appended after a later one has
-    /// cleared them.
+    /// await, and the results of an earlier call are discarded once a later call has started.
     /// </summary>
     private async void OnTimeframeFilterChanged()
     {
+        var queryVersion = ++_flashQueryVersion;
+
         // Only when settings are loaded and the module is inactive is everything wiped, including
         // raw E-field history; without settings the query still runs.
         if (_sensorSettingsService.HasSettings && !_sensorSettingsService.IsLightningEyeModuleActive)
@@ -277,6 +279,8 @@ public partial class MapViewModel : ViewModelBase, IActivatable, IInitializable
         EFieldPoints.Clear();
         
         var queryResult = await _flashService.GetFlashesByTimeframeAsync(SensorId, TimeframeFilter);
+        if (queryVersion != _flashQueryVersion)
+            return;
 
         // Add flashes to map (already sorted by DateTime descending from query)
         foreach (var flash in queryResult.Flashes)
