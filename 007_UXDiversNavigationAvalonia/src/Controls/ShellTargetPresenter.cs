@@ -208,9 +208,9 @@ public class ShellTargetPresenter : DefaultTargetPresenter
         var toView = e.ActivatedViewHost is not null && e.ActivatedEntry?.Type == INavigationJournalEntry.EntryType.Modal
             ? GetControlFromTarget(e.ActivatedViewHost) : null;
 
-        // New, Pop and Return all count as forward; every other navigation type plays the
-        // transition backward.
-        var forward = e.NavigationType is NavigationType.New or NavigationType.Pop or NavigationType.Return;
+        // Only New counts as forward; every other navigation type, including Pop and Return, plays
+        // the transition backward.
+        var forward = e.NavigationType is NavigationType.New;
         
         // When there is no manager or it declines to start, the result is shown at once with no
         // animation.
