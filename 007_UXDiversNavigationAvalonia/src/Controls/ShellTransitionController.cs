@@ -246,6 +246,7 @@ internal class ShellTransitionController : DisposableObject
         private double _lastDelta;
         private double _delta;
         private DateTime _lastTimestamp;
+        private TimeSpan _lastStepDuration;
 
         public Dragging(ShellTransitionController owner, double normalizedDeltaToSource, bool isAlreadyInMotion = false)
             : base(owner)
@@ -288,7 +289,7 @@ internal class ShellTransitionController : DisposableObject
         {
             // Speed is taken from the last move step alone; for example, 20 pixels in 10 ms is 2
             // pixels per ms.
-            Owner.State = new ReleasingState(Owner, _delta, _delta - _lastDelta, DateTime.Now.Subtract(_lastTimestamp));
+            Owner.State = new ReleasingState(Owner, _delta, _delta - _lastDelta, _lastStepDuration);
         }
 
         protected override void OnDragMove(PanGestureHandler.PanGestureEventArgs e)
@@ -314,7 +315,9 @@ internal class ShellTransitionController : DisposableObject
             _lastDelta = _delta;
             _delta = clampedDelta;
 
-            _lastTimestamp = DateTime.Now;
+            var now = DateTime.Now;
+            _lastStepDuration = now.Subtract(_lastTimestamp);
+            _lastTimestamp = now;
 
             Owner.Delta = _delta;
         }
