@@ -54,7 +54,7 @@ internal class ShellOutletHandler : BaseOutletHandler<Shell, Outlet>
 
     private void OnDetachedFromVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
     {
-        ClearTopLevelBackRequestedSubscription(TopLevel);
+        ClearTopLevelBackRequestedSubscription(e.Root as TopLevel);
     }
 
     private void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
