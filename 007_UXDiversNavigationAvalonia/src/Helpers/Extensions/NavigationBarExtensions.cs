@@ -56,6 +56,7 @@ public static class NavigationBarExtensions
             return;
         // Each call installs a new command, which resubscribes to the bar's outlet identifier and
         // journal.
+        (navigationBar.GetValue(NavigationBar.BackCommandProperty) as NavigateBackCommand)?.Dispose();
         var command = new NavigateBackCommand(navigationBar);
         navigationBar.SetValue(NavigationBar.BackCommandProperty, command);
     }
@@ -64,7 +65,7 @@ public static class NavigationBarExtensions
     /// Back command that resolves the bar's outlet at call time, so it keeps working when the bar's
     /// outlet identifier changes.
     /// </summary>
-    private class NavigateBackCommand : ICommand
+    private class NavigateBackCommand : ICommand, IDisposable
     {
         /// <summary>
         /// Held weakly so the command stored in the bar's own property does not keep a detached bar
@@ -72,14 +73,23 @@ public static class NavigationBarExtensions
         /// </summary>
         private readonly WeakReference<Control> _navigationBar;
         private IDisposable? _journalSubscription;
+        private IDisposable? _identifierSubscription;
         private OutletIdentifier? _currentOutletIdentifier;
 
         public NavigateBackCommand(Control navigationBar)
         {
             _navigationBar = new WeakReference<Control>(navigationBar);
-            navigationBar.GetObservable(OutletProperties.OutletIdentifierProperty)
+            _identifierSubscription = navigationBar.GetObservable(OutletProperties.OutletIdentifierProperty)
                 .Subscribe(OnOutletIdentifierChanged);
             UpdateJournalSubscription();
+        }
+
+        public void Dispose()
+        {
+            _identifierSubscription?.Dispose();
+            _identifierSubscription = null;
+            _journalSubscription?.Dispose();
+            _journalSubscription = null;
         }
 
         private Control? NavigationBar
