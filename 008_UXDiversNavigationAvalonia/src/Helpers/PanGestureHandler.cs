@@ -288,6 +288,7 @@ namespace UXDivers.Navigation.Avalonia.Helpers
 					var deltaX = _startPosition.X - position.X;
 					var deltaY = _startPosition.Y - position.Y;
 					e.Handled = true;
+					_isTracking = false;
 					e.Pointer.Capture(null);
 
 					Logger.Log(InternalLogLevel.Trace, "OnPointerReleased - Final delta: ({0:F2}, {1:F2})", deltaX, deltaY);
