@@ -17,6 +17,8 @@ public class ScaleTransition : SimpleTransition
     /// transform instead of removing the render transform.
     /// </summary>
     private bool _isUsingExistingScale;
+    private bool _isUsingOwnGroup;
+    private ITransform? _originalRenderTransform;
     private ScaleTransform? _scaleTransform;
     /// <summary>
     /// Captured only for an existing user transform; left 0 otherwise, where they are never used.
@@ -139,6 +141,8 @@ public class ScaleTransition : SimpleTransition
     {
         // Check if target is using a custom RenderTransform
         _isUsingExistingScale = false;
+        _isUsingOwnGroup = false;
+        _originalRenderTransform = null;
         _originalScaleX = 0d;
         _originalScaleY = 0d;
         _scaleTransform = null;
@@ -174,9 +178,10 @@ public class ScaleTransition : SimpleTransition
             group = new TransformGroup();
             _scaleTransform = new ScaleTransform(StartScaleX, StartScaleY);
             group.Children.Add(_scaleTransform);
-            // Overwrites any non-group render transform the target had; reset then sets it to null
-            // rather than restoring it.
+            // A non-group render transform the target had is replaced here and restored by reset.
+            _originalRenderTransform = target.RenderTransform;
             target.RenderTransform = group;
+            _isUsingOwnGroup = true;
         }
 
         // Set initial scale
@@ -195,12 +200,13 @@ public class ScaleTransition : SimpleTransition
             return;
         }
 
-        // When this class created the group, clearing RenderTransform discards it entirely.
-        if (!_isUsingExistingScale)
+        // When this class created the group, it is discarded and the replaced transform restored.
+        if (_isUsingOwnGroup)
         {
-            Target.RenderTransform = null;
+            Target.RenderTransform = _originalRenderTransform;
+            _originalRenderTransform = null;
         }
-        else if (_scaleTransform is not null)
+        else if (_isUsingExistingScale && _scaleTransform is not null)
         {
             // Restore original scale when reusing existing user transform
             _scaleTransform.ScaleX = _originalScaleX;
