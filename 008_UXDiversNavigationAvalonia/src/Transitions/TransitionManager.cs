@@ -160,7 +160,8 @@ namespace UXDivers.Navigation.Avalonia.Transitions
             // A second call cancels the animation started by the first one, so only the latest run
             // keeps going.
             _cancellationTokenSource?.Cancel();
-            _cancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = new CancellationTokenSource();
+            _cancellationTokenSource = cancellationTokenSource;
 
             var appearingTransition = GetAppearingTransition(_toVisual);
             var disappearingTransition = GetDisappearingTransition(_fromVisual);
@@ -185,6 +186,13 @@ namespace UXDivers.Navigation.Avalonia.Transitions
                 }
                 catch (OperationCanceledException)
                 {
+                    // A run cancelled by a newer animation, an abort or a commit leaves the state alone.
+                    if (!ReferenceEquals(_cancellationTokenSource, cancellationTokenSource))
+                    {
+                        cancellationTokenSource.Dispose();
+                        return false;
+                    }
+
                     // On cancellation the targets are reset and then completed by FinishTransition
                     // below, so they end at the final values.
                     RevertTransition();
