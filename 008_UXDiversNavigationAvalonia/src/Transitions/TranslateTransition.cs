@@ -25,6 +25,8 @@ namespace UXDivers.Navigation.Avalonia.Transitions
         private TranslateTransform? _translateTransform; // in use transform
         private double _originalTranslationX;
         private double _originalTranslationY;
+        private bool _replacedRenderTransform;
+        private ITransform? _originalRenderTransform;
 
 
 
@@ -62,6 +64,8 @@ namespace UXDivers.Navigation.Avalonia.Transitions
             _originalTranslationX = 0;
             _originalTranslationY = 0;
             _translateTransform = null;
+            _replacedRenderTransform = false;
+            _originalRenderTransform = null;
 
             if (target.RenderTransform is TransformGroup tg)
             {
@@ -84,8 +88,10 @@ namespace UXDivers.Navigation.Avalonia.Transitions
                 tg = new TransformGroup();
                 _translateTransform = new TranslateTransform(InitialX, InitialY);
                 tg.Children.Add(_translateTransform);
-                // A RenderTransform that is not a TransformGroup is replaced here and is not
+                // A RenderTransform that is not a TransformGroup is replaced here and is
                 // restored by ResetTarget.
+                _replacedRenderTransform = true;
+                _originalRenderTransform = target.RenderTransform;
                 target.RenderTransform = tg;
             }
 
@@ -115,9 +121,17 @@ namespace UXDivers.Navigation.Avalonia.Transitions
 
             if (!_isUsingExistingTranslate)
             {
-                // Removes the whole RenderTransform, including anything else placed in the group
-                // after PrepareTarget.
-                Target.RenderTransform = null;
+                // Restores the replaced RenderTransform, or removes the added translate from an
+                // existing group.
+                if (_replacedRenderTransform)
+                {
+                    Target.RenderTransform = _originalRenderTransform;
+                }
+                else if (Target.RenderTransform is TransformGroup group && _translateTransform is not null)
+                {
+                    group.Children.Remove(_translateTransform);
+                }
+                _originalRenderTransform = null;
             }
             else if (_translateTransform is not null)
             {
