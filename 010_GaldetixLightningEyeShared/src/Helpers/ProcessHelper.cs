@@ -19,10 +19,12 @@ public static class ProcessHelper
       // Start only returns null when an existing process is reused, which cannot happen with
       // UseShellExecute false.
       using var p = Process.Start(psi)!;
-      // stdout is read to the end before stderr, so a child that fills the stderr pipe first can
-      // stall both sides.
-      var stdout = await p.StandardOutput.ReadToEndAsync();
-      var stderr = await p.StandardError.ReadToEndAsync();
+      // stdout and stderr are drained at the same time, so neither pipe can fill and stall the
+      // child.
+      var stdoutTask = p.StandardOutput.ReadToEndAsync();
+      var stderrTask = p.StandardError.ReadToEndAsync();
+      var stdout = await stdoutTask;
+      var stderr = await stderrTask;
       await p.WaitForExitAsync();
 
       // The exception carries both streams for diagnosis. With ignoreExitCode, stdout is returned
