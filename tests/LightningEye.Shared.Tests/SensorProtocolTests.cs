@@ -55,6 +55,7 @@ public class SensorProtocolTests
 
         Assert.IsType(expectedType, parsed);
         Assert.Equal(expectedHeader, parsed.Type);
+        Assert.Equal("LE0001", parsed.SensorId);
         Assert.False(Utils.IsBroadcastMessage(message));
     }
 

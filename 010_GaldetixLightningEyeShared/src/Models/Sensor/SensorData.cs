@@ -43,6 +43,7 @@ public abstract class SensorData
             TokenTypeHelper.TryMatch(message, out var singleTokenType, out var singleDetail);
             return new GenericSensorData
             {
+                SensorId = sensorId,
                 Type = HeaderType.None,
                 Token = message,
                 TokenType = singleTokenType,
@@ -138,6 +139,7 @@ public abstract class SensorData
 
             return new GenericSensorData
             {
+                SensorId = sensorId,
                 Type = HeaderType.None,
                 Token = header,
                 TokenType = tokenType,
@@ -149,6 +151,7 @@ public abstract class SensorData
         // --- Unrecognized ---
         return new GenericSensorData
         {
+            SensorId = sensorId,
             Type = HeaderType.Unknown,
             Header = header,
             Args = args,
