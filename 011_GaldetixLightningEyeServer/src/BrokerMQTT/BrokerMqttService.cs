@@ -607,8 +607,13 @@ public class BrokerMqttService : IHostedService, IMqttClientManager
             // own identity claim therefore comes from the broker, not from the message.
             context.ApplicationMessage.UserProperties ??= [];
 
-            // A null username is stamped as "unknown".
-            context.ApplicationMessage.UserProperties.Add(new MqttUserProperty("publisher-username", username ?? "unknown"));
+            context.ApplicationMessage.UserProperties.RemoveAll(p => p.Name == "publisher-username");
+
+            // Internal clients were verified by their CONNECT username; JWT clients use the name
+            // claim from their token. A missing name is stamped as "unknown".
+            string? stampedName = role is "SERVER" or "SENSOR" ? username : context.SessionItems[ClaimTypes.Name] as string;
+
+            context.ApplicationMessage.UserProperties.Add(new MqttUserProperty("publisher-username", stampedName ?? "unknown"));
 
             return Task.CompletedTask;
         }
