@@ -78,8 +78,10 @@ public class NotificationService : INotificationService {
 					idsToClose.Count, broadcast.SensorId, string.Join(", ", result.ClosedFlags));
 			}
 
-			foreach (var flag in result.ClosedFlags) {
-				flags.Remove(flag);
+			lock (flags) {
+				foreach (var flag in result.ClosedFlags) {
+					flags.Remove(flag);
+				}
 			}
 		}
 
@@ -95,7 +97,9 @@ public class NotificationService : INotificationService {
 				// Each row is saved one at a time so its database id can be kept for a later
 				// close.
 				var newId = await store.AddNotificationAsync(notification);
-				flags[flag] = (newId, new ActiveFlagNotification(flag, broadcast.CurrentSensorDateTime));
+				lock (flags) {
+					flags[flag] = (newId, new ActiveFlagNotification(flag, broadcast.CurrentSensorDateTime));
+				}
 			}
 
 			_logger.LogInformation("Created {Count} notifications for sensor {SensorId}: {Flags}",
@@ -104,6 +108,12 @@ public class NotificationService : INotificationService {
 	}
 
 	public IReadOnlyList<ActiveFlagNotification> GetActiveNotifications(string sensorId) {
-		return _activeFlags.TryGetValue(sensorId, out var flags) ? flags.Values.Select(x => x.Notification).ToList() : [];
+		if (!_activeFlags.TryGetValue(sensorId, out var flags)) {
+			return [];
+		}
+
+		lock (flags) {
+			return flags.Values.Select(x => x.Notification).ToList();
+		}
 	}
 }
