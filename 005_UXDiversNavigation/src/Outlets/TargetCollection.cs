@@ -19,6 +19,7 @@ internal class TargetCollection : DisposableObject, ITargetCollection
     private readonly ObservableCollection<EntryMetadata> _sourceCollection;
     private readonly Func<EntryMetadata, bool> _filter;
     private List<ITarget> _lazyTargetPresenters = new();
+    private readonly List<EntryMetadata> _hookedItems = new();
 
     public TargetCollection(ObservableCollection<EntryMetadata> sourceCollection, Func<EntryMetadata, bool> filter)
     {
@@ -29,7 +30,10 @@ internal class TargetCollection : DisposableObject, ITargetCollection
         // Each entry is subscribed so that a later change to its filter result or to its Target
         // can move it into or out of the view.
         foreach (var i in _sourceCollection)
+        {
             i.PropertyChanged += OnEntryMetadataPropertyChanged;
+            _hookedItems.Add(i);
+        }
 
         Update();
     }
@@ -76,6 +80,7 @@ internal class TargetCollection : DisposableObject, ITargetCollection
             foreach (var i in e.NewItems.OfType<EntryMetadata>())
             {
                 i.PropertyChanged += OnEntryMetadataPropertyChanged;
+                _hookedItems.Add(i);
                 // Entries without a Target are skipped; they can join later through a property
                 // change.
                 if (_filter(i) && i.Target is not null)
@@ -86,6 +91,7 @@ internal class TargetCollection : DisposableObject, ITargetCollection
             foreach (var i in e.OldItems.OfType<EntryMetadata>())
             {
                 i.PropertyChanged -= OnEntryMetadataPropertyChanged;
+                _hookedItems.Remove(i);
 
                 if (i.Target is not null)
                 {
@@ -97,6 +103,20 @@ internal class TargetCollection : DisposableObject, ITargetCollection
                         pendingRemovals.Add((i.Target, index));
                 }
             }
+
+        // A Reset carries no OldItems, so the handlers of the tracked items are detached and the
+        // current items are hooked again.
+        if (e.Action == NotifyCollectionChangedAction.Reset)
+        {
+            foreach (var i in _hookedItems)
+                i.PropertyChanged -= OnEntryMetadataPropertyChanged;
+            _hookedItems.Clear();
+            foreach (var i in _sourceCollection)
+            {
+                i.PropertyChanged += OnEntryMetadataPropertyChanged;
+                _hookedItems.Add(i);
+            }
+        }
 
         // Perform removals first
         foreach (var (item, _) in pendingRemovals)
