@@ -84,7 +84,7 @@ public static class TestServer
         Environment.SetEnvironmentVariable("Discovery__UdpPort", FreePort().ToString());
 
         StartTunnelApi();
-        var server = Path.Combine(_repo, "011_GaldetixLightningEyeServer", "bin", _configuration, "net10.0", "Galdetix.LightningEye.Server.dll");
+        var server = Path.Combine(_repo, "Galdetix.LightningEye.Server", "bin", _configuration, "net10.0", "Galdetix.LightningEye.Server.dll");
         Sc($"create {ServiceName} binPath= \"dotnet {server}\"");
         Sc($"start {ServiceName}");
         WaitForServerAsync().Wait();
