@@ -160,10 +160,9 @@ internal class TargetCollection : DisposableObject, ITargetCollection
 
         if (sender is EntryMetadata entryMetadata && entryMetadata.Target is not null)
         {
-            // Despite its name, this is true when the target is currently in the view.
-            var removedFromCollection = _lazyTargetPresenters.Contains(entryMetadata.Target);
+            var isInCollection = _lazyTargetPresenters.Contains(entryMetadata.Target);
             var filterResult = _filter(entryMetadata);
-            if (!removedFromCollection && filterResult)
+            if (!isInCollection && filterResult)
             {
                 _lazyTargetPresenters.Add(entryMetadata.Target);
                 var index = _lazyTargetPresenters.IndexOf(entryMetadata.Target);
@@ -171,7 +170,7 @@ internal class TargetCollection : DisposableObject, ITargetCollection
                     new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, entryMetadata.Target,
                         index));
             }
-            else if (removedFromCollection && !filterResult)
+            else if (isInCollection && !filterResult)
             {
                 // The index is read before removal so the event reports the position the item
                 // held.
