@@ -394,9 +394,9 @@ internal class ShellTransitionController : DisposableObject
         {
             _delta = delta;
 
-            // Ticks are 100 ns, so 10000 times pixels per tick gives pixels per ms: 20 px over
-            // 100000 ticks (10 ms) is 2 px/ms. Max(…,1) avoids dividing by zero.
-            _speed = 10000 * distance / Math.Max(timeSpan.Ticks, 1);
+            // Ticks are 100 ns, so TicksPerMillisecond times pixels per tick gives pixels per ms:
+            // 20 px over 100000 ticks (10 ms) is 2 px/ms. Max(…,1) avoids dividing by zero.
+            _speed = TimeSpan.TicksPerMillisecond * distance / Math.Max(timeSpan.Ticks, 1);
 
             // Projects the position 100 ms ahead: at 2 px/ms this adds 200 px, so a quick flick
             // can pass the half-page mark.
