@@ -19,7 +19,6 @@ public class ObservableCollectionSingleValuePicker<TIn, TOut> : DisposableObject
     private readonly Func<TIn, TOut> _converter;
     private readonly Subject<ValueChangedEventArgs> _changed = new Subject<ValueChangedEventArgs>();
     private TOut _value;
-    private TIn? _currentMatchingItem;
     private readonly List<TIn> _hookedItems = new List<TIn>();
 
     /// <summary>
@@ -139,17 +138,9 @@ public class ObservableCollectionSingleValuePicker<TIn, TOut> : DisposableObject
     private void Update()
     {
         var matchedItem = _sourceCollection.FirstOrDefault(i => _filter(i));
-        // If the matching item is the same as before, the value is recomputed, since the
-        // change may have altered what the converter would return.
-        if (EqualityComparer<TIn?>.Default.Equals(_currentMatchingItem, matchedItem))
-        {
-            Value = matchedItem != null ? _converter(matchedItem) : default!;
-            return;
-        }
-        
-        _currentMatchingItem = matchedItem;
-        // With no match, the value falls back to default(TOut), so observers see a change to null
-        // or zero.
+        // The value is recomputed even when the matching item is the same as before, since the
+        // change may have altered what the converter would return. With no match, the value falls
+        // back to default(TOut), so observers see a change to null or zero.
         Value = matchedItem != null ? _converter(matchedItem) : default!;
     }
 
