@@ -28,7 +28,6 @@ public class NavigationJournal : DisposableObject, INavigationJournal
     private readonly NavigationJournalEntryCollection _entries = new();
 
     private INavigationJournalEntry? _currentEntry;
-    private INavigationJournalEntry? _parseEntry;
     private readonly Subject<NavigationJournalStateChangedEventArgs> _stateChanged = new();
 
     public NavigationJournal(INavigationRegistry navigationRegistry)
@@ -268,7 +267,7 @@ public class NavigationJournal : DisposableObject, INavigationJournal
     {
         var operations = new List<Operation>();
         var parseBackStack = new Stack<INavigationJournalEntry>(_backStack.Reverse());
-        _parseEntry = _currentEntry;
+        var parseEntry = _currentEntry;
 
         // An absolute path first clears all history, so the segments that follow start from an
         // empty journal.
@@ -276,7 +275,7 @@ public class NavigationJournal : DisposableObject, INavigationJournal
         {
             operations.Add(new ResetOperation());
             parseBackStack.Clear();
-            _parseEntry = null;
+            parseEntry = null;
         }
 
         foreach (var segment in navigationPath.Segments)
@@ -285,7 +284,7 @@ public class NavigationJournal : DisposableObject, INavigationJournal
             {
                 operations.Add(new PopOperation(segment.Parameters));
                 if (parseBackStack.Count > 0)
-                    _parseEntry = parseBackStack.Pop();
+                    parseEntry = parseBackStack.Pop();
             }
             else
             {
@@ -302,11 +301,11 @@ public class NavigationJournal : DisposableObject, INavigationJournal
                         $"View with name '{segment.TargetName}' is not registered in the navigation registry.");
                 }
 
-                var entry = CreateJournalEntry(segment, targetInfo);
+                var entry = CreateJournalEntry(segment, targetInfo, parseEntry);
                 operations.Add(new PushOperation(entry));
-                if (_parseEntry != null)
-                    parseBackStack.Push(_parseEntry);
-                _parseEntry = entry;
+                if (parseEntry != null)
+                    parseBackStack.Push(parseEntry);
+                parseEntry = entry;
             }
         }
 
@@ -314,11 +313,11 @@ public class NavigationJournal : DisposableObject, INavigationJournal
     }
 
     private NavigationJournalEntry CreateJournalEntry(NavigationSegment segment,
-        INavigationResolutionInfo targetInfo)
+        INavigationResolutionInfo targetInfo, INavigationJournalEntry? openedFrom)
     {
         // Root ids are worked out at parse time from the entry each segment is opened from.
         // In a run of consecutive modal segments, each one gets the same root.
-        var rootEntryId = GetRootEntryIdForSegment(segment);
+        var rootEntryId = GetRootEntryIdForSegment(segment, openedFrom);
         return new NavigationJournalEntry(
             Guid.NewGuid().ToString(),
             rootEntryId,
@@ -327,12 +326,12 @@ public class NavigationJournal : DisposableObject, INavigationJournal
             segment.Parameters);
     }
 
-    private string? GetRootEntryIdForSegment(NavigationSegment segment)
+    private string? GetRootEntryIdForSegment(NavigationSegment segment, INavigationJournalEntry? openedFrom)
     {
         return segment.Type switch
         {
             NavigationSegmentType.Normal => null, // New root entry
-            NavigationSegmentType.Modal => GetModalRootEntryId(),
+            NavigationSegmentType.Modal => GetModalRootEntryId(openedFrom),
             NavigationSegmentType.Back => throw new InvalidOperationException("Back segment does not have a root entry."),
             _ => throw new ArgumentOutOfRangeException()
         };
@@ -343,16 +342,16 @@ public class NavigationJournal : DisposableObject, INavigationJournal
     /// current and modal M1 is pushed, M1's root is A's id; pushing M2 from M1 gives it M1's root,
     /// which is also A's id.
     /// </summary>
-    private string? GetModalRootEntryId()
+    private static string? GetModalRootEntryId(INavigationJournalEntry? openedFrom)
     {
-        if (_parseEntry is null)
+        if (openedFrom is null)
             return null; // No current entry, so no root
 
         // Check if any of the current entry stacks has a modal root
-        if (_parseEntry.Type == INavigationJournalEntry.EntryType.Modal)
-            return _parseEntry.RootId;
+        if (openedFrom.Type == INavigationJournalEntry.EntryType.Modal)
+            return openedFrom.RootId;
 
-        return _parseEntry.Id;
+        return openedFrom.Id;
     }
 
     private void UpdateEntriesCollection(IEnumerable<INavigationJournalEntry> removedEntries,
