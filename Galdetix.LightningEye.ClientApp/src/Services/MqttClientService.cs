@@ -576,13 +576,9 @@ public class MqttClientService : IMqttClientService, INotifyPropertyChanged
             {
                 return new MqttClientPublishResult(null, MqttClientPublishReasonCode.UnspecifiedError, $"Connection failed: {connectResult}", []);
             }
-            // Restore discovery and sensor subscriptions lost with the previous session
+            // Restore the discovery subscription lost with the previous session; the retained
+            // discovery it brings subscribes each sensor's topics again in its handler.
             await SubscribeAsync(MqttTopicHelper.DiscoveryTopic());
-            foreach (var sensorId in _sensorIds)
-            {
-                await SubscribeAsync(MqttTopicHelper.SensorBroadcastTopic(sensorId));
-                await SubscribeAsync(MqttTopicHelper.SensorConfigTopic(sensorId));
-            }
         }
 
         // The connection can drop between the reconnect above and this check, so it is tested
