@@ -1,4 +1,6 @@
 using System.Net;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using Galdetix.LightningEye.ServerApp.Helpers;
@@ -345,6 +347,21 @@ public class TunnelService : ITunnelService
             // set again after.
             if (File.Exists(_tunnelInfoPath))
                 File.SetAttributes(_tunnelInfoPath, FileAttributes.Normal);
+
+            // The file is emptied and closed to all but the system and administrators (on other
+            // systems, its owner) before the secret code is written to it; the uninstall cleanup
+            // runs as an administrator.
+            File.WriteAllText(_tunnelInfoPath, string.Empty);
+            if (OperatingSystem.IsWindows())
+            {
+                var security = new FileSecurity();
+                security.SetAccessRuleProtection(true, false);
+                foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+                    security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+                new FileInfo(_tunnelInfoPath).SetAccessControl(security);
+            }
+            else
+                File.SetUnixFileMode(_tunnelInfoPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
 
             File.WriteAllText(_tunnelInfoPath, json);
             File.SetAttributes(_tunnelInfoPath, FileAttributes.Hidden);
