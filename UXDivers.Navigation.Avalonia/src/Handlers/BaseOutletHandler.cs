@@ -86,9 +86,18 @@ public abstract class BaseOutletHandler<TVisual, TOutlet> : DisposableObject, IO
         _outletChangedMessageSubject.Publish(new IOutletHandler.OutletChangedMessage(oldOutlet, newOutlet));
     }
 
+    /// <summary>
+    /// The outlet is unregistered, which disposes it, so the host can register the same name again.
+    /// </summary>
     protected override void DisposeManagedResources()
     {
         base.DisposeManagedResources();
         _behaviors.Clear();
+        if (_outlet is not null)
+        {
+            OutletManager.RemoveOutlet(_outlet.Identifier);
+        }
+
+        _outletChangedMessageSubject.Complete();
     }
 }
