@@ -113,9 +113,9 @@ internal class Transaction : DisposableObject
             if (_commited)
                 return;
 
-            // Rollbacks run in the order they were registered, not in reverse, and a throwing
-            // rollback stops the rest.
-            foreach (var operation in _rollbackOperations)
+            // Rollbacks run in reverse registration order, so a step is undone only after the later
+            // steps that rest on it; a throwing rollback stops the rest.
+            foreach (var operation in Enumerable.Reverse(_rollbackOperations))
             {
                 operation.Execute();
             }
