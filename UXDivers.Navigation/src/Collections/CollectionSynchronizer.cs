@@ -248,13 +248,9 @@ public class CollectionSynchronizer<T> : DisposableObject
                     var item = _target[currentOldIndex];
                     _target.RemoveAt(currentOldIndex);
                     
+                    // The new index is the item's place once it is out of the list, as the
+                    // source's own move counts it; moving index 1 to 4 inserts at 4.
                     var adjustedTargetIndex = currentNewIndex;
-                    // After the RemoveAt, items after the old position shift down by one, so a
-                    // forward move's destination is decremented; moving index 1 to 4 inserts at 3.
-                    if (currentOldIndex < currentNewIndex)
-                    {
-                        adjustedTargetIndex--;
-                    }
                     
                     // An index one past the end is still valid for Insert; beyond that, the item
                     // is appended.
