@@ -105,9 +105,13 @@ internal class TargetCollection : DisposableObject, ITargetCollection
             }
 
         // A Reset carries no OldItems, so the handlers of the tracked items are detached and the
-        // current items are hooked again.
+        // current items are hooked again, and the targets no current item shows are removed, last
+        // first so each reported index is still right.
         if (e.Action == NotifyCollectionChangedAction.Reset)
         {
+            for (var n = _lazyTargetPresenters.Count - 1; n >= 0; n--)
+                if (!_sourceCollection.Any(i => i.Target == _lazyTargetPresenters[n] && _filter(i)))
+                    pendingRemovals.Add((_lazyTargetPresenters[n], n));
             foreach (var i in _hookedItems)
                 i.PropertyChanged -= OnEntryMetadataPropertyChanged;
             _hookedItems.Clear();
@@ -188,6 +192,6 @@ internal class TargetCollection : DisposableObject, ITargetCollection
     /// </summary>
     private void Update()
     {
-        _lazyTargetPresenters = _sourceCollection.Where(i => _filter(i)).Select(i => i.Target).ToList<ITarget>();
+        _lazyTargetPresenters = _sourceCollection.Where(i => _filter(i) && i.Target is not null).Select(i => i.Target).ToList<ITarget>();
     }
 }
