@@ -27,7 +27,7 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
   /// Changes to this property go to OnTransitionManagerChanged, which moves the TransitionCompleted
   /// subscription to the new manager.
   /// </summary>
-  public static readonly StyledProperty<ITransitionManager?> TransitionManagerProperty = AvaloniaProperty.Register<Shell, ITransitionManager?>(nameof(TransitionManagerProperty), null);
+  public static readonly StyledProperty<ITransitionManager?> TransitionManagerProperty = AvaloniaProperty.Register<Shell, ITransitionManager?>(nameof(TransitionManager), null);
   
   private const string NavigationBarPartName = "PART_NavigationBar";
   private const string ContentGridPartName = "PART_ContentGrid";
@@ -275,8 +275,31 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
   }
 
   /// <summary>
-  /// Subscriptions are released on detach. SetupOutlet attaches them again the next time a template
-  /// is applied or the outlet changes.
+  /// A shell attached again keeps its template, so the swipe controller and the outlet subscriptions
+  /// that detach released are set up again here.
+  /// </summary>
+  protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e) {
+    base.OnAttachedToVisualTree(e);
+    if (_contentGrid is null || _transitionController is not null) {
+      return;
+    }
+
+    _transitionController = new ShellTransitionController(
+        _contentGrid,
+        canMoveNext: CanGoForward,
+        canMovePrev: CanGoBack) {
+        IsEnabled = EnableInteractiveTransitions
+    };
+    _transitionController.BackRequested += OnTransitionControllerBackRequested;
+    _transitionController.Updated += OnTransitionControllerUpdated;
+    _transitionController.Aborted += OnTransitionControllerAborted;
+    _transitionController.Started += OnTransitionControllerStarted;
+    SetupOutlet();
+  }
+
+  /// <summary>
+  /// Subscriptions are released on detach. SetupOutlet attaches them again when the shell is attached
+  /// again, a template is applied or the outlet changes.
   /// </summary>
   protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e) {
     base.OnDetachedFromVisualTree(e);
@@ -470,7 +493,7 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
     TransitionManager?.UpdateTransition(progressPercentage);
   }
 
-    private void OnTransitionControllerBackRequested(object? sender, EventArgs e) {
+    private async void OnTransitionControllerBackRequested(object? sender, EventArgs e) {
     // Without an outlet there is nowhere to navigate, so the transition is neither committed nor
     // aborted here.
     if (_outlet is null) {
@@ -482,8 +505,8 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
     if (!_isNavigationAlreadyInProgress) {
       try {
         _ignoreNavigationChange = true;
-        // Perform the actual navigation (programmatic)
-        _outlet.GoBackAsync();
+        // Perform the actual navigation (programmatic); the flag holds until it completes
+        await _outlet.GoBackAsync();
       } finally {
         _ignoreNavigationChange = false;
       }
