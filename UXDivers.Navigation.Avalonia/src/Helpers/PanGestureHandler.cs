@@ -282,11 +282,10 @@ namespace UXDivers.Navigation.Avalonia.Helpers
 
 				if (_isPanStarted)
 				{
-					// Unlike Updated, these deltas run from the current point back to the pan
-					// start point, so the sign is reversed. A rightward drag from 20 to 120 gives
-					// DeltaX = -100.
-					var deltaX = _startPosition.X - position.X;
-					var deltaY = _startPosition.Y - position.Y;
+					// As in Updated, the deltas run from the press point to the current point. A
+					// rightward drag from 20 to 120 gives DeltaX = 100.
+					var deltaX = position.X - _sourcePosition.X;
+					var deltaY = position.Y - _sourcePosition.Y;
 					e.Handled = true;
 					_isTracking = false;
 					e.Pointer.Capture(null);
