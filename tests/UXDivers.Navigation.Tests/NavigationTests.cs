@@ -1,10 +1,16 @@
+using System.Collections.ObjectModel;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using UXDivers.Navigation.Avalonia;
 using UXDivers.Navigation.Avalonia.Controls;
 using UXDivers.Navigation.Avalonia.Helpers;
+using UXDivers.Navigation.Collections;
 using UXDivers.Navigation.Journal;
 using UXDivers.Navigation.Observables;
 using UXDivers.Navigation.Outlets;
@@ -16,6 +22,20 @@ public class PageView : UserControl;
 public class OtherView : UserControl;
 
 public class UnregisteredViewModel;
+
+public class RefusingView : UserControl;
+
+/// <summary>
+/// Fails its activation when the user comes back to it.
+/// </summary>
+public class RefusingViewModel : IActivatable
+{
+    public void OnActivate(NavigationRequest navigationRequest)
+    {
+        if (navigationRequest.Type == NavigationType.Back)
+            throw new InvalidOperationException("Refused");
+    }
+}
 
 public class PageViewModel : IActivatable, IInitializable
 {
@@ -67,6 +87,7 @@ public class NavigationTests
             {
                 registry.RegisterView<PageView>().WithViewModel<PageViewModel>();
                 registry.RegisterView<OtherView>().WithViewModel<OtherViewModel>();
+                registry.RegisterView<RefusingView>().WithViewModel<RefusingViewModel>();
             });
         });
         var provider = services.BuildServiceProvider();
@@ -179,6 +200,21 @@ public class NavigationTests
     }
 
     [AvaloniaFact]
+    public async Task ActivationFailedOnTheWayBack_KeepsThePageThatWasShownActive()
+    {
+        var (navigation, outlet) = ShowShell();
+        await navigation.NavigateAbsoluteAsync<RefusingViewModel>(Region);
+        await navigation.NavigateAsync<OtherViewModel>(Region);
+
+        var result = await navigation.NavigateBackAsync(Region);
+
+        Assert.False(result.Succeeded);
+        Assert.True(outlet.CanGoBack);
+        Assert.Same(outlet.CurrentTarget, outlet.ActiveTarget);
+        Assert.IsType<OtherView>(ActiveContent(outlet));
+    }
+
+    [AvaloniaFact]
     public async Task AbsolutePathWithAModal_RootsTheModalOnThePageItOpensFrom()
     {
         var (navigation, outlet) = ShowShell();
@@ -190,5 +226,80 @@ public class NavigationTests
         var page = Assert.Single(outlet.Journal.Entries, e => e.Type == INavigationJournalEntry.EntryType.Default);
         Assert.Equal(page.Id, outlet.Journal.CurrentEntry!.RootId);
         Assert.IsType<OtherView>(ActiveContent(outlet));
+    }
+
+    [AvaloniaFact]
+    public async Task ShellTakenOutOfItsWindowAndPutBack_ShowsTheNextPage()
+    {
+        var (navigation, outlet) = ShowShell();
+        await navigation.NavigateAbsoluteAsync<PageViewModel>(Region);
+        var shell = (Shell)outlet.Handler.Target;
+        var window = (Window)TopLevel.GetTopLevel(shell)!;
+        window.Content = null;
+        window.Content = shell;
+        Dispatcher.UIThread.RunJobs();
+
+        await navigation.NavigateAsync<OtherViewModel>(Region);
+
+        var view = Assert.IsType<OtherView>(ActiveContent(outlet));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(window, TopLevel.GetTopLevel(view));
+        Assert.True(view.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task OutletRenamedAndBack_IsRegisteredAgain_AndNavigates()
+    {
+        var (navigation, outlet) = ShowShell();
+        var shell = (Shell)outlet.Handler.Target;
+
+        NavigationService.SetOutletName(shell, "Elsewhere");
+        NavigationService.SetOutletName(shell, Region);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True((await navigation.NavigateAbsoluteAsync<PageViewModel>(Region)).Succeeded);
+    }
+
+    [AvaloniaFact]
+    public async Task ClearedOutlet_DropsItsPages_AndNavigatesAgain()
+    {
+        var (navigation, outlet) = ShowShell();
+        await navigation.NavigateAbsoluteAsync<PageViewModel>(Region);
+
+        outlet.Clear();
+
+        Assert.Empty(outlet.Targets);
+        Assert.True((await navigation.NavigateAbsoluteAsync<OtherViewModel>(Region)).Succeeded);
+        Assert.Single(outlet.Targets);
+    }
+
+    [Fact]
+    public void SyncedList_FollowsAForwardMove()
+    {
+        var source = new ObservableCollection<string>(["a", "b", "c", "d", "e"]);
+        var target = new List<string>();
+        using var synchronizer = source.SyncTo(target);
+
+        source.Move(1, 4);
+
+        Assert.Equal(source, target);
+    }
+
+    [AvaloniaFact]
+    public void EdgeSwipe_ReleasedReportsTheDragDistanceFromThePress()
+    {
+        var area = new Border { Background = Brushes.White };
+        var window = new Window { Content = area, Width = 400, Height = 300 };
+        window.Show();
+        using var pan = new PanGestureHandler(area);
+        double? releasedDeltaX = null;
+        pan.Released += (_, e) => releasedDeltaX = e.DeltaX;
+
+        window.MouseDown(new Point(10, 100), MouseButton.Left);
+        window.MouseMove(new Point(60, 100));
+        window.MouseMove(new Point(110, 100));
+        window.MouseUp(new Point(110, 100), MouseButton.Left);
+
+        Assert.Equal(100, releasedDeltaX);
     }
 }
