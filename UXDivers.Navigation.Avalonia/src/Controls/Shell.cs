@@ -255,10 +255,20 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
       throw new InvalidOperationException($"The template part '{ContentGridPartName}' is required.");
     }
     
-    // Set up the transition controller for swipe gestures
+    SetupTransitionController(_contentGrid);
+    
+    // Update
+    ((INavigationBarHost)this).Update(null);
+    SetupOutlet();
+  }
+
+  /// <summary>
+  /// Sets up the transition controller for swipe gestures, replacing any earlier one.
+  /// </summary>
+  private void SetupTransitionController(Grid contentGrid) {
     _transitionController?.Dispose();
     _transitionController = new ShellTransitionController(
-        _contentGrid,
+        contentGrid,
         canMoveNext: CanGoForward,
         canMovePrev: CanGoBack) {
         IsEnabled = EnableInteractiveTransitions
@@ -268,10 +278,6 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
     _transitionController.Updated += OnTransitionControllerUpdated;
     _transitionController.Aborted += OnTransitionControllerAborted;
     _transitionController.Started += OnTransitionControllerStarted;
-    
-    // Update
-    ((INavigationBarHost)this).Update(null);
-    SetupOutlet();
   }
 
   /// <summary>
@@ -284,16 +290,7 @@ public class Shell : TemplatedControl, INavigationBarHost, IOutletAware {
       return;
     }
 
-    _transitionController = new ShellTransitionController(
-        _contentGrid,
-        canMoveNext: CanGoForward,
-        canMovePrev: CanGoBack) {
-        IsEnabled = EnableInteractiveTransitions
-    };
-    _transitionController.BackRequested += OnTransitionControllerBackRequested;
-    _transitionController.Updated += OnTransitionControllerUpdated;
-    _transitionController.Aborted += OnTransitionControllerAborted;
-    _transitionController.Started += OnTransitionControllerStarted;
+    SetupTransitionController(_contentGrid);
     SetupOutlet();
   }
 
